@@ -1,0 +1,19 @@
+using Microsoft.Extensions.Logging;
+using GarnoTra.Core.Audit;
+using GarnoTra.Core.Data;
+using GarnoTra.Core.Storage;
+using AuditLogger = GarnoTra.Core.Audit.AuditLog;
+
+namespace GarnoTra.Core.Services;
+
+/// <summary>
+/// Moves whole projects between machines as a single .yicp file.
+/// </summary>
+public interface IProjectArchiveService
+{
+    /// <summary>Writes a self-contained archive (manifest + db snapshot + assets) and returns the path actually written. The .yicp extension is enforced on <paramref name="destinationFile"/>.</summary>
+    Task<string> ExportAsync(Guid projectId, string destinationFile, CancellationToken ct = default);
+
+    /// <summary>Imports an archive as a new project under <paramref name="newName"/> (falls back to the archive's own name). Audited under the new project.</summary>
+    Task<ProjectSummary> ImportAsync(string archiveFile, string? newName = null, CancellationToken ct = default);
+}
