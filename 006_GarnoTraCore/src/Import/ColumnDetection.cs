@@ -119,7 +119,7 @@ public static class ColumnDetection
             }
             else if (c.Index == photo)
             {
-                type = CustomFieldType.Image;
+                type = CustomFieldType.Photo;
             }
             else if (DateHints.Any(h => Canon(c.Header).Contains(h, StringComparison.Ordinal)))
             {
@@ -129,7 +129,7 @@ public static class ColumnDetection
             {
                 type = CustomFieldType.Text;
             }
-            return new ColumnMapping(c.Index, c.Header, c.SuggestedKey, type, IsIdentifier: c.Index == id);
+            return new ColumnMapping(c.Index, c.Header, c.SuggestedKey, type, Required: c.Index == id);
         })];
         return (id, name, photo, mappings);
     }

@@ -159,7 +159,7 @@ public static class ImportValidator
                         }
 
                         break;
-                    case Domain.CustomFieldType.Image:
+                    case Domain.CustomFieldType.Photo:
                         // Slashes are exempted so values can be relative paths; bad characters
                         // only warn and the row is still accepted.
                         if (v.IndexOfAny(Path.GetInvalidFileNameChars().Where(ch => ch != '/' && ch != '\\').ToArray()) >= 0)

@@ -164,7 +164,7 @@ public sealed class LicenseVerifier
         var state = SerialKey.Check(_serialSecret, text, out var info);
         // A null info is treated as invalid even when the state would otherwise pass, so the
         // payload built below never dereferences null.
-        if (state is SerialState.BadFormat or SerialState.BadChecksum or SerialState.WrongSecret || info is null)
+        if (state is SerialState.Malformed or SerialState.Invalid || info is null)
             return new LicenseCheck(LicenseState.BadSignature, null,
                 "This serial key is not valid. Check it was typed correctly (letters A–Z without I and O, digits 2–9).");
 

@@ -1,11 +1,6 @@
-using Microsoft.Extensions.Logging;
-using GarnoTra.Core.Audit;
-using GarnoTra.Core.Data;
 using GarnoTra.Core.Domain;
 using GarnoTra.Core.Import;
 using GarnoTra.Core.Photos;
-using GarnoTra.Core.Storage;
-using AuditLogger = GarnoTra.Core.Audit.AuditLog;
 
 namespace GarnoTra.Core.Services;
 
