@@ -32,6 +32,9 @@ public abstract class CardElement
     /// <summary>What the element is, for the layer list and labels ("Photo", "QR code", …).</summary>
     [JsonIgnore]
     public abstract string KindLabel { get; }
+
+    /// <summary>An explicit null in the JSON overrides the initialisers; callers expect strings.</summary>
+    internal virtual void Normalize() => Name ??= "";
 }
 
 /// <summary>Text with <c>{{Key}}</c> tokens filled from the record.</summary>
@@ -60,7 +63,16 @@ public sealed class TextElement : CardElement
     public VerticalAlign VerticalAlign { get; set; } = VerticalAlign.Top;
     public TextOverflow Overflow { get; set; } = TextOverflow.ShrinkToFit;
 
+    [JsonIgnore]
     public override string KindLabel => "Text";
+
+    internal override void Normalize()
+    {
+        base.Normalize();
+        Text ??= "";
+        FontFamily ??= "Arial";
+        Color ??= "#000000";
+    }
 }
 
 /// <summary>The record's photo, a fixed image from the project, or an image file named by a field.</summary>
@@ -93,6 +105,7 @@ public sealed class ImageElement : CardElement
     /// <summary>Fill shown where no image is available; null shows nothing.</summary>
     public string? PlaceholderColor { get; set; } = "#E5E7EB";
 
+    [JsonIgnore]
     public override string KindLabel => Source switch
     {
         ImageSource.RecordPhoto => "Photo",
@@ -117,12 +130,21 @@ public sealed class CodeElement : CardElement
     public string Foreground { get; set; } = "#000000";
     public string Background { get; set; } = "#FFFFFF";
 
+    [JsonIgnore]
     public override string KindLabel => Symbology switch
     {
         CodeSymbology.Code128 => "Code 128",
         CodeSymbology.Code39 => "Code 39",
         _ => "QR code",
     };
+
+    internal override void Normalize()
+    {
+        base.Normalize();
+        Value ??= "";
+        Foreground ??= "#000000";
+        Background ??= "#FFFFFF";
+    }
 }
 
 /// <summary>A rectangle, ellipse or line. A null <see cref="Fill"/> or <see cref="Stroke"/> draws none.</summary>
@@ -134,6 +156,7 @@ public sealed class ShapeElement : CardElement
     public double StrokeWidthMm { get; set; } = 0.3;
     public double CornerRadiusMm { get; set; }
 
+    [JsonIgnore]
     public override string KindLabel => Shape switch
     {
         ShapeKind.Ellipse => "Ellipse",

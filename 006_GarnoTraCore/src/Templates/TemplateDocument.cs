@@ -70,6 +70,7 @@ public sealed class CardSide
         Background.Color ??= "#FFFFFF";
         Elements ??= [];
         Elements.RemoveAll(e => e is null);
+        foreach (var e in Elements) e.Normalize();
     }
 }
 

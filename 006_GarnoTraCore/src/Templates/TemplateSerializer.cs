@@ -64,7 +64,10 @@ public static class TemplateSerializer
         try
         {
             var clip = JsonSerializer.Deserialize<ElementClip>(json, Options);
-            return clip?.Format == ElementClip.FormatName ? clip.Elements?.Where(e => e is not null).ToList() : null;
+            if (clip?.Format != ElementClip.FormatName || clip.Elements is null) return null;
+            var elements = clip.Elements.Where(e => e is not null).ToList();
+            foreach (var e in elements) e.Normalize();
+            return elements;
         }
         catch (Exception ex) when (ex is JsonException or NotSupportedException or InvalidOperationException or ArgumentException)
         {
