@@ -12,7 +12,7 @@ namespace GarnoTra.Printing.Windows;
 public sealed class WindowsCardPrinter : ICardPrinter
 {
     public bool IsAvailable => true;
-    public string? UnavailableReason => null;
+    public string UnavailableReason => "";
 
     public IReadOnlyList<string> InstalledPrinters()
     {

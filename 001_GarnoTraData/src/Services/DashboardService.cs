@@ -47,9 +47,9 @@ public sealed class DashboardService : IDashboardService
         var totalTemplates = await db.Templates.AsNoTracking()
             .CountAsync(t => activeIds.Contains(t.ProjectId), ct);
 
-        // Pending means never printed or failed; cards in any other status are left out.
+        // Pending means never printed or in need of a reprint; cards in any other status are left out.
         var pendingPrints = await activeRecords
-            .CountAsync(r => r.PrintStatus == PrintStatus.NotPrinted || r.PrintStatus == PrintStatus.Failed, ct);
+            .CountAsync(r => r.PrintStatus == RecordPrintStatus.Pending || r.PrintStatus == RecordPrintStatus.ReprintRequired, ct);
 
         // Only non-archived projects are listed, newest change first; Take(0) gives an empty list,
         // so recentCount of zero is allowed.
@@ -77,11 +77,11 @@ public sealed class DashboardService : IDashboardService
             .ToListAsync(ct);
 
         return new DashboardSummary(
-            ActiveProjects: activeCount,
+            TotalProjects: activeCount,
             TotalRecords: totalRecords,
             TotalTemplates: totalTemplates,
-            PendingPrints: pendingPrints,
+            PendingCards: pendingPrints,
             RecentProjects: recentProjects,
-            RecentJobs: recentJobs);
+            RecentPrintJobs: recentJobs);
     }
 }

@@ -126,11 +126,11 @@ public sealed class ImportService : IImportService
                     if (row.DisplayName is not null) rec.DisplayName = row.DisplayName;
                     rec.ImportBatchId = batch.Id;
                     rec.UpdatedUtc = now;
-                    // Only cards awaiting first print or already printed move to
-                    // UpdatedSinceIssue; other print states are left as they are even when content
+                    // Only cards sent to the printer or already printed move to
+                    // ReprintRequired; other print states are left as they are even when content
                     // changed.
-                    if (changed && rec.PrintStatus is RecordPrintStatus.AwaitingFirst or RecordPrintStatus.Printed)
-                        rec.PrintStatus = RecordPrintStatus.UpdatedSinceIssue;
+                    if (changed && rec.PrintStatus is RecordPrintStatus.Submitted or RecordPrintStatus.Printed)
+                        rec.PrintStatus = RecordPrintStatus.ReprintRequired;
                     updated++;
                 }
                 else

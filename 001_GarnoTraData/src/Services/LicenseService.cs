@@ -91,7 +91,7 @@ public sealed class LicenseService(
             var onlineNote = await GetSettingAsync(OnlineNoteSetting, ct);
             info = onlineNote is null
                 ? LicenseInfo.Evaluation(MachineCode)
-                : new LicenseInfo(LicenseState.Evaluation, null, onlineNote, MachineCode);
+                : new LicenseInfo(LicenseState.None, null, onlineNote, MachineCode);
         }
         else
         {
@@ -99,7 +99,7 @@ public sealed class LicenseService(
             // With a key server configured, a stored local serial is not verified at all. It shows
             // as evaluation with OldSerialMessage.
             info = !AcceptsOldSerials && SerialKey.LooksLikeSerial(keyText)
-                ? new LicenseInfo(LicenseState.Evaluation, null, OldSerialMessage, MachineCode)
+                ? new LicenseInfo(LicenseState.None, null, OldSerialMessage, MachineCode)
                 : ToInfo(verifier.Check(keyText, MachineCode, today), registeredTo);
         }
 
@@ -295,7 +295,7 @@ public sealed class LicenseService(
                 }
 
                 await SetSettingsAsync(ct, (OnlineKeySetting, null), (OnlineNoteSetting, note));
-                Set(new LicenseInfo(LicenseState.Evaluation, null, note, MachineCode));
+                Set(new LicenseInfo(LicenseState.None, null, note, MachineCode));
                 logger.LogWarning("Licence removed after online check: {Error}", reply.Error);
             }
         }

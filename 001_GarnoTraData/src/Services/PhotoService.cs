@@ -67,7 +67,7 @@ public sealed class PhotoService : IPhotoService
         var errors = new List<string>();
         // Each pair holds the photo value before and after, so old copies can be deleted only
         // after the save succeeds.
-        var replacedOld = new List<(string Old, string? New)>();
+        var replacedOld = new List<(string? Old, string? New)>();
         var now = _clock.UtcNow;
 
         foreach (var match in matches)

@@ -30,7 +30,7 @@ public sealed class PrintJobService : IPrintJobService
             ProjectId = projectId,
             TemplateId = templateId,
             PrinterName = printerName.Length > 256 ? printerName[..256] : printerName,
-            Status = PrintJobStatus.Running,
+            Status = PrintJobStatus.Queued,
             CardsRequested = cardsRequested,
             IsTestPrint = isTestPrint,
             CreatedUtc = _clock.UtcNow,

@@ -34,7 +34,7 @@ public sealed class PrinterProfileService : IPrinterProfileService
     }
 
     /// <inheritdoc />
-    public async Task<PrinterProfileDto> GetAsync(Guid id, CancellationToken ct = default)
+    public async Task<PrinterProfileDto?> GetAsync(Guid id, CancellationToken ct = default)
     {
         await using var db = await _factory.CreateDbContextAsync(ct);
 
@@ -145,7 +145,7 @@ public sealed class PrinterProfileService : IPrinterProfileService
         OffsetXMm: p.OffsetXMm,
         OffsetYMm: p.OffsetYMm,
         IsDefault: p.IsDefault,
-        LastTestUtc: tests.TryGetValue(p.SystemPrinterName, out var t) ? t : null);
+        LastTestPrintUtc: tests.TryGetValue(p.SystemPrinterName, out var t) ? t : null);
 
     /// <summary>
     /// When each Windows printer last had a successful test print, keyed by the
@@ -154,8 +154,8 @@ public sealed class PrinterProfileService : IPrinterProfileService
     private static async Task<IReadOnlyDictionary<string, DateTime>> LastTestsAsync(AppDbContext db, CancellationToken ct)
     {
         var rows = await db.PrintJobs.AsNoTracking()
-            .Where(j => j.IsTestPrint && (j.Status == Core.Printing.PrintJobStatus.Printed
-                                          || j.Status == Core.Printing.PrintJobStatus.SentUnconfirmed))
+            .Where(j => j.IsTestPrint && (j.Status == PrintJobStatus.Completed
+                                          || j.Status == PrintJobStatus.Submitted))
             .Select(j => new { j.PrinterName, j.CreatedUtc })
             .ToListAsync(ct);
 

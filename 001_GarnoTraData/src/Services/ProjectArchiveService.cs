@@ -284,7 +284,7 @@ public sealed class ProjectArchiveService(
         return new ProjectSummary(
             project.Id, project.Name, project.Type, project.Description,
             manifest.Records.Count, manifest.Templates.Count,
-            manifest.Records.Count(r => r.PrintStatus is RecordPrintStatus.Imported or RecordPrintStatus.NeedsPhoto),
+            manifest.Records.Count(r => r.PrintStatus is RecordPrintStatus.Pending or RecordPrintStatus.ReprintRequired),
             false, now);
     }
 
@@ -450,11 +450,11 @@ public sealed class ProjectArchiveService(
         List<ArchiveTemplate> Templates,
         List<ArchiveRecord> Records);
 
-    internal sealed record ArchiveProject(string Name, string Description, ProjectType Type);
+    internal sealed record ArchiveProject(string Name, string? Description, ProjectType Type);
 
     internal sealed record ArchiveField(string Key, string DisplayName, CustomFieldType Type, bool IsRequired, int SortOrder);
 
     internal sealed record ArchiveTemplate(string Name, int SchemaVersion, double WidthMm, double HeightMm, CardOrientation Orientation, string ContentJson);
 
-    internal sealed record ArchiveRecord(string ExternalId, string DisplayName, string FieldsJson, RecordPrintStatus PrintStatus, string? Photo);
+    internal sealed record ArchiveRecord(string ExternalId, string? DisplayName, string FieldsJson, RecordPrintStatus PrintStatus, string? Photo);
 }

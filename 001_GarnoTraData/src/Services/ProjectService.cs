@@ -191,7 +191,7 @@ public sealed class ProjectService : IProjectService
                     {
                         ProjectId = copy.Id, ExternalId = r.ExternalId, DisplayName = r.DisplayName,
                         PhotoPath = photo, FieldsJson = r.FieldsJson,
-                        PrintStatus = RecordPrintStatus.None,
+                        PrintStatus = RecordPrintStatus.Pending,
                         CreatedUtc = now, UpdatedUtc = now,
                     });
                 }
@@ -220,7 +220,7 @@ public sealed class ProjectService : IProjectService
         return (await GetAsync(copy.Id, ct))!;
     }
 
-    public async Task<string?> DeleteAsync(Guid id, CancellationToken ct = default)
+    public async Task<string> DeleteAsync(Guid id, CancellationToken ct = default)
     {
         await using var db = await _factory.CreateDbContextAsync(ct);
         var project = await db.Projects.AsNoTracking().FirstOrDefaultAsync(p => p.Id == id, ct)
@@ -278,7 +278,7 @@ public sealed class ProjectService : IProjectService
         from p in query
         select new ProjectSummary(p.Id, p.Name, p.Type, p.Description,
             p.Records.Count, p.Templates.Count,
-            p.Records.Count(r => r.PrintStatus == RecordPrintStatus.None
-                              || r.PrintStatus == RecordPrintStatus.UpdatedAfterPrint),
+            p.Records.Count(r => r.PrintStatus == RecordPrintStatus.Pending
+                              || r.PrintStatus == RecordPrintStatus.ReprintRequired),
             p.IsArchived, p.UpdatedUtc);
 }

@@ -38,10 +38,10 @@ public sealed class RecordService : IRecordService
 
         query = q.Status switch
         {
-            RecordStatusFilter.NotPrinted => query.Where(r => r.PrintStatus == RecordPrintStatus.NotPrinted),
+            RecordStatusFilter.Pending => query.Where(r => r.PrintStatus == RecordPrintStatus.Pending),
             RecordStatusFilter.Printed => query.Where(r => r.PrintStatus == RecordPrintStatus.Printed),
-            RecordStatusFilter.Skipped => query.Where(r => r.PrintStatus == RecordPrintStatus.Skipped),
-            RecordStatusFilter.NeedsReprint => query.Where(r => r.PrintStatus == RecordPrintStatus.NeedsReprint),
+            RecordStatusFilter.Submitted => query.Where(r => r.PrintStatus == RecordPrintStatus.Submitted),
+            RecordStatusFilter.ReprintRequired => query.Where(r => r.PrintStatus == RecordPrintStatus.ReprintRequired),
             RecordStatusFilter.MissingPhoto => query.Where(r => r.PhotoPath == null || r.PhotoPath == ""),
             _ => query,
         };
@@ -184,10 +184,10 @@ public sealed class RecordService : IRecordService
         // name over 256 characters therefore counts as changed on every save.
         rec.DisplayName = newName.Length > 0 ? newName[..Math.Min(newName.Length, 256)] : null;
         rec.UpdatedUtc = _clock.UtcNow;
-        // Only Printed or Skipped cards move to NeedsReprint when their data changes. NotPrinted
-        // cards are still pending, and NeedsReprint ones are already flagged.
-        if (dataChanged && rec.PrintStatus is RecordPrintStatus.Printed or RecordPrintStatus.Skipped)
-            rec.PrintStatus = RecordPrintStatus.NeedsReprint;
+        // Only Printed or Submitted cards move to ReprintRequired when their data changes. Pending
+        // cards are still pending, and ReprintRequired ones are already flagged.
+        if (dataChanged && rec.PrintStatus is RecordPrintStatus.Printed or RecordPrintStatus.Submitted)
+            rec.PrintStatus = RecordPrintStatus.ReprintRequired;
 
         await db.SaveChangesAsync(ct);
     }

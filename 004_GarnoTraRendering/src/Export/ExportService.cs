@@ -17,13 +17,13 @@ public sealed class ExportService(
     ITemplateService templates,
     IPhotoService photos,
     ILogger<ExportService> logger,
-    ILicenseService? license = null) : IExportService
+    ILicenseService license) : IExportService
 {
     private readonly IRecordService _records = records;
     private readonly ITemplateService _templates = templates;
     private readonly IPhotoService _photos = photos;
     private readonly ILogger<ExportService> _logger = logger;
-    private readonly ILicenseService? _license = license;
+    private readonly ILicenseService _license = license;
 
     /// <summary>Decoded images to keep between cards.</summary>
     private const int CacheEntries = 24;
@@ -31,21 +31,19 @@ public sealed class ExportService(
     public async Task<ExportResult> ExportAsync(
         ExportRequest request, IProgress<ExportProgress>? progress = null, CancellationToken ct = default)
     {
-        LoadedTemplate template = await _templates.LoadAsync(request.ProjectId).ConfigureAwait(false);
-        TemplateDocument doc = template.Document
-            ?? throw new NotSupportedException($"Template '{template.TemplateName}' is an image template, which cannot be exported.");
+        LoadedTemplate template = await _templates.GetAsync(request.TemplateId, ct).ConfigureAwait(false)
+            ?? throw new ExportValidationException("The template no longer exists.");
+        TemplateDocument doc = template.Document;
         IReadOnlyList<CardFace> faces = Faces(request.Sides, doc);
-        var grid = request.Format == ExportFormat.Pdf
-            ? SheetLayout.ResolveGrid(request.SheetCellWidthMm, request.SheetCellHeightMm)
+        var grid = request.Format == ExportFormat.Pdf && request.PdfLayout == PdfLayout.Sheets
+            ? SheetLayout.Compute(doc.WidthMm, doc.HeightMm, request.Sheet ?? SheetOptions.Default)
             : null;
         List<RecordRow> rows = await LoadRecordsAsync(request, ct).ConfigureAwait(false);
 
-        var job = new Job(request, template.TemplateName, doc, faces, grid, rows,
-            request.OutputDirectory, progress, ct) with
+        var job = new Job(request, template.Summary.Name, doc, faces, grid, rows,
+            request.OutputFolder, progress, ct) with
         {
-            Watermark = _license?.CurrentStatus.Kind == LicenseStatusKind.Trial
-                ? LicenseTexts.Trial.WatermarkText
-                : null,
+            Watermark = _license.Current.Watermark ? LicenseInfo.WatermarkText : null,
         };
         // Rendering and writing are synchronous, so they are moved off the caller's thread. If the
         // token is already cancelled, Task.Run does not start them at all.
@@ -125,7 +123,7 @@ public sealed class ExportService(
     private ExportResult WritePdf(Job job)
     {
         var names = new UniqueFileNames(job.Folder);
-        string baseName = job.Request.PdfFileName;
+        string? baseName = job.Request.PdfFileName;
         // A trailing .pdf is stripped, in any case, so that Next does not produce a name ending in
         // ".pdf.pdf".
         if (baseName is not null && baseName.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase))
@@ -147,9 +145,8 @@ public sealed class ExportService(
             using (var pdf = new PdfCardWriter(stream, new PdfWriterOptions(job.TemplateName,
                 AlignDpi: job.Request.Dpi, JpegQuality: 92)))
             {
-                // Sheet mode is chosen only when a grid was resolved, and the grid is only
-                // resolved for PDF requests. WriteCardPages is the fallback when ResolveGrid
-                // returns null.
+                // Sheet mode is chosen only when a grid was computed, which happens only for PDF
+                // requests in the Sheets layout; otherwise each card gets its own page.
                 cancelled = job.Grid is { } grid ? WriteSheets(job, pdf, grid, images) : WriteCardPages(job, pdf, images);
                 // A cancelled export throws away the partial file without finishing it.
                 if (!cancelled)
@@ -224,7 +221,7 @@ public sealed class ExportService(
 
                 // Only back pages are mirrored, and only when the sheet options ask for it. This
                 // lets a back line up with its front when the sheet is flipped.
-                pdf.AddSheetPage(grid, cards, mirror: face == CardFace.Back && mirror);
+                pdf.AddSheetPage(grid, cards, mirrored: face == CardFace.Back && mirror);
                 job.Cards += cards.Count;
                 for (int i = 0; i < slice.Count; i++)
                     AddIssues(job, slice[i], cards[i].Context);
@@ -246,7 +243,7 @@ public sealed class ExportService(
     private RenderContext Context(Job job, RecordRow row, ImageCache images) => new()
     {
         Record = new PlaceholderContext(row.Fields, row.ExternalId, row.DisplayName),
-        PhotoPath = _photos.ResolvePath(job.Request.ProjectId, row.PhotoPath),
+        PhotoPath = row.PhotoPath is null ? null : _photos.ResolvePath(job.Request.ProjectId, row.PhotoPath),
         ResolveFile = ProjectFiles.Resolver(_templates, job.Request.ProjectId),
         PixelsPerMm = RenderContext.PixelsPerMmFromDpi(job.Request.Dpi),
         Images = images,

@@ -16,7 +16,7 @@ public static class CardDesigns
 {
     /// <summary>Sample record used for gallery previews.</summary>
     public static PlaceholderContext SampleRecord { get; } = new(
-        new Dictionary<string, string>
+        new Dictionary<string, string?>
         {
             ["Name"] = "Meera Kapoor", ["Designation"] = "HR Manager", ["Department"] = "Human Resources",
             ["BloodGroup"] = "A+", ["Phone"] = "+91 90000 11111", ["ValidUntil"] = "31-03-2027", ["Address"] = "12, Sample Street, Sampletown 600000"

@@ -32,6 +32,14 @@ public sealed class PrintService(
     /// plus neighbours in a batch to decode each file once.</summary>
     private const int CacheEntries = 24;
 
+    public async Task<PrintPlan> PlanAsync(PrintRequest request, CancellationToken ct = default)
+    {
+        // The same preparation a run does, so the plan and the run cannot disagree.
+        var p = await PrepareAsync(request, ct);
+        return new PrintPlan(p.Rows.Count, p.Cards, p.Mode, p.Profile.SystemPrinterName, p.Profile.Dpi,
+                             p.Profile.LastTestPrintUtc is not null);
+    }
+
     public async Task<PrintResult> PrintAsync(PrintRequest request,
                                               Func<Task<bool>> confirmBacks,
                                               IProgress<PrintProgress>? progress = null,
@@ -42,14 +50,14 @@ public sealed class PrintService(
         var p = await PrepareAsync(request, ct);
 
         var jobId = await jobs.StartAsync(request.ProjectId, request.TemplateId,
-                                          p.Profile.SystemPrinterName, p.Cards, testPage: false, ct);
+                                          p.Profile.SystemPrinterName, p.Cards, isTestPrint: false, ct);
 
         // Passes of panels: a manual duplex split prints every front first, then, once the
         // operator has turned the pile and confirmed, every back. All other modes print the
         // sides in one interleaved pass.
         var passes = p.Mode switch
         {
-            TwoSidedMode.ManualDuplexSplit   => new[] { new[] { CardFace.Front }, new[] { CardFace.Back } },
+            TwoSidedMode.TwoPass             => new[] { new[] { CardFace.Front }, new[] { CardFace.Back } },
             _                                => new[] { p.Faces.ToArray() }
         };
 
@@ -158,12 +166,12 @@ public sealed class PrintService(
             await records.SetStatusAsync(completed, RecordPrintStatus.Submitted, CancellationToken.None);
 
         // Cancel outranks an error, so a confirm refusal after a failed batch still reads as
-        // Cancelled. Otherwise any error with at least one side sent is Partial rather than
+        // Cancelled. Otherwise any error with at least one side sent is PartiallyFailed rather than
         // Failed.
         var status = cancelled     ? PrintJobStatus.Cancelled
-                   : error is null ? PrintJobStatus.Succeeded
+                   : error is null ? PrintJobStatus.Completed
                    : sent == 0     ? PrintJobStatus.Failed
-                   :                 PrintJobStatus.Partial;
+                   :                 PrintJobStatus.PartiallyFailed;
 
         // Card sides never attempted after a cancel count as failed.
         await jobs.FinishAsync(jobId, status, sent,
@@ -182,7 +190,8 @@ public sealed class PrintService(
             throw new ExportValidationException(printer.UnavailableReason ?? "Printing is not available.");
 
         var profile = await GetProfileAsync(request.ProfileId, ct);
-        var loaded  = await templates.GetAsync(request.TemplateId, ct);
+        var loaded  = await templates.GetAsync(request.TemplateId, ct)
+                      ?? throw new ExportValidationException("The template no longer exists.");
         // Stops a template from another project being printed against this project's records and
         // photos.
         if (loaded.Summary.ProjectId != request.ProjectId)
@@ -194,12 +203,12 @@ public sealed class PrintService(
         var sides = request.Sides switch
         {
             ExportSides.Back => doc.HasBack
-                ? (TwoSidedMode.Simplex, new[] { CardFace.Back })            // back side only
+                ? (TwoSidedMode.SingleSide, new[] { CardFace.Back })            // back side only
                 : throw new ExportValidationException("This template has no back side."),
             ExportSides.Both when doc.HasBack =>
-                (profile.DuplexVerified ? TwoSidedMode.TrustedDuplex : TwoSidedMode.ManualDuplexSplit,
+                (profile.DuplexVerified ? TwoSidedMode.Duplex : TwoSidedMode.TwoPass,
                  new[] { CardFace.Front, CardFace.Back }),
-            _ => (TwoSidedMode.Simplex, new[] { CardFace.Front })
+            _ => (TwoSidedMode.SingleSide, new[] { CardFace.Front })
         };
 
         var rows = await CardSource.LoadAsync(records, request.ProjectId, request.RecordIds,
@@ -215,8 +224,8 @@ public sealed class PrintService(
     {
         // A missing profile becomes a validation message that points the user to choosing a
         // printer.
-        try { return await profiles.GetAsync(id, ct); }
-        catch (NotFoundException) { throw new ExportValidationException("Choose a printer first (Print → Printers)."); }
+        return await profiles.GetAsync(id, ct)
+               ?? throw new ExportValidationException("Choose a printer first (Print → Printers).");
     }
 
     // -- one-off test page ---------------------------------------------------
@@ -231,7 +240,7 @@ public sealed class PrintService(
         var profile = await GetProfileAsync(profileId, ct);
         int faces   = includeBack ? 2 : 1;
         // A test page has no template, and its card count is the number of faces.
-        var jobId   = await jobs.StartAsync(projectId, null, profile.SystemPrinterName, faces, testPage: true, ct);
+        var jobId   = await jobs.StartAsync(projectId, null, profile.SystemPrinterName, faces, isTestPrint: true, ct);
 
         var pages = await Task.Run(() =>
         {
@@ -268,7 +277,7 @@ public sealed class PrintService(
             result = new PrintSubmitResult(false, "Printing failed: " + ex.Message, 0, []);
         }
 
-        await jobs.FinishAsync(jobId, result.Submitted ? PrintJobStatus.Succeeded : PrintJobStatus.Failed,
+        await jobs.FinishAsync(jobId, result.Submitted ? PrintJobStatus.Completed : PrintJobStatus.Failed,
                                result.Submitted ? pages.Count : 0, result.Submitted ? 0 : pages.Count,
                                result.Error, CancellationToken.None);
         logger.LogInformation("Test print on profile {Profile}: {State}",
@@ -304,7 +313,7 @@ public sealed class PrintService(
                 var context = new RenderContext
                 {
                     Record      = new PlaceholderContext(row.Fields, row.ExternalId, row.DisplayName),
-                    PhotoPath   = photos.ResolvePath(projectId, row.PhotoPath),
+                    PhotoPath   = row.PhotoPath is null ? null : photos.ResolvePath(projectId, row.PhotoPath),
                     ResolveFile = ProjectFiles.Resolver(templates, projectId),
                     PixelsPerMm = RenderContext.PixelsPerMmFromDpi(dpi),
                     Images      = images,

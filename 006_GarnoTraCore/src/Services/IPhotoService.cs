@@ -9,7 +9,7 @@ public interface IPhotoService
     /// Turns a stored photo path into an absolute path under the storage root; callers must not use
     /// stored paths directly.
     /// </summary>
-    string ResolvePath(Guid projectId, string storedPath);
+    string? ResolvePath(Guid projectId, string? storedPath);
 
     /// <summary>Commits a PreviewMatches result: assigns All + Certain, marks the rest MissingPhoto. Audited as one entry; nothing assigned when <paramref name="copyIntoProject"/> is set and a copy fails.</summary>
     Task<PhotoApplyResult> ApplyMatchesAsync(Guid projectId, IReadOnlyList<PhotoMatch> matches, bool copyIntoProject, CancellationToken ct = default);
