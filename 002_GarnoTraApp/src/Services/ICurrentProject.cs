@@ -10,6 +10,6 @@ public interface ICurrentProject
     /// <summary>
     /// Id and Name are set together in one call; a null Id means no project is open.
     /// </summary>
-    void Set(Guid? id, string name);
+    void Set(Guid? id, string? name);
     event EventHandler Changed;
 }

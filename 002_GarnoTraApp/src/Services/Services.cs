@@ -1,34 +1,9 @@
-using GarnoTra.App.Services;
-using GarnoTra.App.ViewModels;
-using GarnoTra.App.Views;
-using GarnoTra.Core.Rendering;
-using GarnoTra.Core.Templates;
-using GarnoTra.Data;
-using GarnoTra.Data.Repositories;
-using GarnoTra.Import;
-
 namespace GarnoTra.App.Services;
 
 // ---------------------------------------------------------------------------
 // Dialog / clipboard plumbing. The interfaces exist to keep Avalonia types
 // out of the view models (which must stay unit-testable without a display).
 // ---------------------------------------------------------------------------
-
-/// <summary>How a call site wants to be talked at.</summary>
-public enum MessageKind { Information, Warning, Error, Question }
-
-public interface IDialogService
-{
-	Task MessageAsync(string title, string message, MessageKind kind = MessageKind.Information);
-	/// <summary>
-	/// destructiveIndex marks which option to style as destructive; -1 means none.
-	/// </summary>
-	Task<int> ChooseAsync(string title, string message, System.Collections.Generic.IReadOnlyList<string> options, int destructiveIndex = -1);
-	Task<string?> AskTextAsync(string title, string message, string initial = "", int maxLength = 256);
-	Task<string?> PickOpenFileAsync(string title, string? filter);
-	Task<string?> PickSaveFileAsync(string title, string suggestedName, string? filter);
-	Task<OperatorProfile?> EditOperatorProfileAsync(OperatorProfile? existing);
-}
 
 public static class DialogServiceExtensions
 {
@@ -49,14 +24,14 @@ public sealed class ClipboardService : IClipboardService
 			await clip.SetTextAsync(text);
 	}
 
-	public async Task<string?> GetTextAsync()
+	public async Task<string> GetTextAsync()
 	{
 		if (OwnerWindow.Get() is not { Clipboard: { } clip })
-			return _local;
+			return _local ?? "";
 		// If the system clipboard throws or holds no text, the last locally set value is returned
 		// instead.
-		try { return await clip.GetTextAsync() ?? _local; }
-		catch (System.Exception) { return _local; }
+		try { return await Avalonia.Input.Platform.ClipboardExtensions.TryGetTextAsync(clip) ?? _local ?? ""; }
+		catch (System.Exception) { return _local ?? ""; }
 	}
 }
 

@@ -3,17 +3,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
-using GarnoTra.App.Navigation;
-using GarnoTra.App.Services.Dialogs;
-using GarnoTra.Core.Entities;
-using GarnoTra.Core.Extensions;
-using GarnoTra.Core.Repositories;
 using GarnoTra.Core.Services;
-using GarnoTra.Import.Data;
-using GarnoTra.Import.Import;
-using GarnoTra.Import.Normalization;
-using GarnoTra.Printing;
-using GarnoTra.Rendering.Extensions;
 
 namespace GarnoTra.App.ViewModels;
 

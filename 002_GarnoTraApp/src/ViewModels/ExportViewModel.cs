@@ -11,9 +11,6 @@ using GarnoTra.Core.Templates;
 
 namespace GarnoTra.App.ViewModels;
 
-/// <summary>A choice offered by a combo box.</summary>
-public sealed record Option<T>(T Value, string Label);
-
 /// <summary>Page four: turn the saved records into shareable files.</summary>
 public sealed partial class ExportViewModel : ProjectScopedPage
 {
@@ -80,7 +77,7 @@ public sealed partial class ExportViewModel : ProjectScopedPage
 
     public IReadOnlyList<Option<PdfLayout>> Layouts { get; } = new[]
     {
-        new Option<PdfLayout>(PdfLayout.OnePerPage, "One card per page (card-sized pages)"),
+        new Option<PdfLayout>(PdfLayout.CardPerPage, "One card per page (card-sized pages)"),
         new Option<PdfLayout>(PdfLayout.Sheets, "Several cards per sheet, with cut marks"),
     };
 
@@ -282,7 +279,7 @@ public sealed partial class ExportViewModel : ProjectScopedPage
             if (args.TemplateId is { } tid)
             {
                 var loaded = await _templates.GetAsync(tid);
-                if (Current.Id != loaded.Summary.ProjectId)
+                if (loaded is not null && Current.Id != loaded.Summary.ProjectId)
                 {
                     Current.Set(loaded.Summary.ProjectId, null);
                 }
@@ -578,11 +575,11 @@ public sealed partial class ExportViewModel : ProjectScopedPage
             IsPdf ? ExportFormat.Pdf : ExportFormat.Png,
             OutputFolder.Trim(),
             scope.Value == RecordScope.Selected ? _selectedIds : null,
-            Status: scope.Value == RecordScope.Pending ? RecordStatusFilter.Pending : RecordStatusFilter.All,
+            StatusFilter: scope.Value == RecordScope.Pending ? RecordStatusFilter.Pending : RecordStatusFilter.All,
             Sides: SelectedSides?.Value ?? ExportSides.Front,
             Dpi: SelectedDpi.Value,
             FileNamePattern: FileNamePattern,
-            Layout: SelectedLayout.Value,
+            PdfLayout: SelectedLayout.Value,
             Sheet: BuildSheetOptions(),
             PdfFileName: string.IsNullOrWhiteSpace(PdfFileName) ? null : PdfFileName.Trim());
 

@@ -10,7 +10,7 @@ namespace GarnoTra.App.ViewModels;
 /// touched"; <c>Value</c> is what the operator edits.</summary>
 public sealed partial class FieldEditViewModel : ObservableObject
 {
-    public FieldEditViewModel(FieldDefinitionDto def, string value)
+    public FieldEditViewModel(FieldDefinitionDto def, string? value)
     {
         Key      = def.Key;
         // A trailing asterisk marks required fields, e.g. "Surname *".
@@ -32,7 +32,7 @@ public sealed partial class FieldEditViewModel : ObservableObject
     public string Key      { get; }
     public string Label    { get; }
     public string Hint     { get; }
-    public string Original { get; }
+    public string? Original { get; }
     /// <summary>
     /// Null and empty count as equal, so clearing a field that loaded as null is not a change.
     /// </summary>
@@ -42,5 +42,5 @@ public sealed partial class FieldEditViewModel : ObservableObject
     /// Value starts equal to Original, so IsChanged is false until edited.
     /// </summary>
     [ObservableProperty]
-    private string _value;
+    private string? _value;
 }

@@ -91,7 +91,7 @@ public sealed partial class ImportViewModel : ProjectScopedPage, IDisposable
     [
         new(DuplicatePolicy.Skip, "Skip them (keep existing records)"),
         new(DuplicatePolicy.Update, "Update existing records with the new values"),
-        new(DuplicatePolicy.Error, "Report them as errors")
+        new(DuplicatePolicy.Reject, "Report them as errors")
     ];
 
     /// <summary>Day-first or month-first, for dates stored as text.</summary>
@@ -460,7 +460,7 @@ public sealed partial class ImportViewModel : ProjectScopedPage, IDisposable
                 var header = mapping.HeaderRowIndex;
                 var plan = await Task.Run(() => ImportValidator.Validate(
                     src.ReadRows(sheet).Skip(header + 1),
-                    firstSheetRowNumber: header + 2,
+                    firstDataRowNumber: header + 2,
                     mapping,
                     existing));
 
@@ -469,7 +469,7 @@ public sealed partial class ImportViewModel : ProjectScopedPage, IDisposable
                 foreach (var issue in plan.Issues.OrderBy(i => i.SourceRow).Take(MaxIssuesShown))
                 {
                     Issues.Add(new IssueItem(
-                        Location: $"Row {issue.SourceRow}",
+                        Row: $"Row {issue.SourceRow}",
                         Column: issue.Column ?? "",
                         IsError: issue.Severity == IssueSeverity.Error,
                         Message: issue.Message));

@@ -53,11 +53,11 @@ public sealed partial class PhotoMatchViewModel : ProjectScopedPage
     /// <summary>The ways a photo file name can be linked to a record.</summary>
     public IReadOnlyList<StrategyOption> Strategies { get; } =
     [
-        new(PhotoMatchStrategy.FileNameIsRecordId,   "File name = record ID",
+        new(PhotoMatchStrategy.ByRecordId,   "File name = record ID",
             "EMP001.jpg is used for the record with ID EMP001."),
-        new(PhotoMatchStrategy.FileNameIsPhotoField, "File name from the photo column",
+        new(PhotoMatchStrategy.ByPhotoColumn, "File name from the photo column",
             "Uses the photo file name imported from your spreadsheet."),
-        new(PhotoMatchStrategy.FileNameIsField,      "File name = another field",
+        new(PhotoMatchStrategy.ByField,      "File name = another field",
             "For example RollNo: R-17.jpg is used for the record whose RollNo is R-17."),
     ];
 
@@ -93,7 +93,7 @@ public sealed partial class PhotoMatchViewModel : ProjectScopedPage
     [ObservableProperty]
     private bool _hasResult;
 
-    public bool IsByField => Strategy.Value == PhotoMatchStrategy.FileNameIsField;
+    public bool IsByField => Strategy.Value == PhotoMatchStrategy.ByField;
     public bool CanFind => HasProject && !string.IsNullOrEmpty(Folder) && (!IsByField || Field is not null);
 
     public int MatchedCount => _result?.Matches.Count ?? 0;
@@ -175,9 +175,7 @@ public sealed partial class PhotoMatchViewModel : ProjectScopedPage
             _result = result;
             Fill(Matched, result.Matches.Select(m => new MatchLine(m.ExternalId, Path.GetFileName(m.FilePath))));
             Fill(Missing, result.Missing.Select(m => m.ExternalId));
-            // The null-forgiving operator only silences nullable warnings from Path.GetFileName.
-            // It does not change any value.
-            Fill(Unmatched, result.UnmatchedFiles.Select(Path.GetFileName)!);
+            Fill(Unmatched, result.UnmatchedFiles.Select(f => Path.GetFileName(f)));
             Fill(Ambiguous, result.Ambiguous.Select(a =>
                 new MatchLine(a.ExternalId, string.Join(", ", a.FilePaths.Select(Path.GetFileName)))));
             Fill(Invalid, result.Invalid.Select(i =>

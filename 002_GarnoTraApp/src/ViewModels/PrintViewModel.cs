@@ -244,7 +244,7 @@ public sealed partial class PrintViewModel : ProjectScopedPage
         var ok = await _dialogs.ConfirmAsync(
             "Remove printer",
             $"Remove \"{p.Name}\" and its calibration from GarnoTra? (The printer itself stays installed in Windows.)",
-            "Remove", danger: true);
+            "Remove", destructive: true);
         if (!ok) return;
         await _profiles.DeleteAsync(p.Id);
         await LoadProfilesAsync();
@@ -319,7 +319,7 @@ public sealed partial class PrintViewModel : ProjectScopedPage
             if (RecordCount == 0) return "No records to print.";
 
             var cards = RecordCount == 1 ? "1 card" : $"{RecordCount:N0} cards";
-            var sides = SelectedSides?.Value == ExportSides.FrontBack && template.HasBack;
+            var sides = SelectedSides?.Value == ExportSides.Both && template.HasBack;
             // Without a verified duplex printer, two-sided jobs run in two passes with the user
             // turning the cards over in between.
             var mode = !sides ? "" : printer.DuplexVerified ? ", both sides in one pass" : ", fronts first — then you turn the cards over and put them back for the backs";
@@ -344,7 +344,7 @@ public sealed partial class PrintViewModel : ProjectScopedPage
         if (value?.HasBack == true)
         {
             SideOptions.Add(new Option<ExportSides>(ExportSides.Back, "Back"));
-            SideOptions.Add(new Option<ExportSides>(ExportSides.FrontBack, "Front and back"));
+            SideOptions.Add(new Option<ExportSides>(ExportSides.Both, "Front and back"));
         }
         // SideOptions always holds Front, so index 0 exists even when the old choice is gone.
         SelectedSides = SideOptions.FirstOrDefault(o => o.Value == previous) ?? SideOptions[0];
@@ -671,7 +671,7 @@ public sealed partial class PrintViewModel : ProjectScopedPage
         var leave = await _dialogs.ChooseAsync(
             "Printing in progress",
             "Cards are still being sent to the printer. Stop after the current batch and leave this page?",
-            new[] { "Keep printing", "Stop printing" }, cancel: 1);
+            new[] { "Keep printing", "Stop printing" }, destructiveIndex: 1);
         if (leave != 1) return false;
         // Cancelling only signals the token; the print loop decides where to stop, and the page is
         // left without waiting for it.

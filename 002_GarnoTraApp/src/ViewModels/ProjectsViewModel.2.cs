@@ -233,7 +233,7 @@ public sealed partial class ProjectsViewModel : PageViewModel
     [RelayCommand]
     private async Task RenameAsync(ProjectRowViewModel row)
     {
-        var name = await _dialogs.PromptAsync("Rename project", "New name", initialValue: row.Name, primaryText: "Rename");
+        var name = await _dialogs.PromptAsync("Rename project", "New name", initialValue: row.Name, okText: "Rename");
         // A cancelled prompt returns null; an unchanged name (after trimming) is skipped so no
         // pointless save or notification happens.
         if (name is null || name.Trim() == row.Name) return;
@@ -251,7 +251,7 @@ public sealed partial class ProjectsViewModel : PageViewModel
     private async Task DuplicateAsync(ProjectRowViewModel row)
     {
         var name = await _dialogs.PromptAsync("Duplicate project", "Name for the copy",
-            initialValue: row.Name + " (copy)", primaryText: "Next");
+            initialValue: row.Name + " (copy)", okText: "Next");
         if (name is null) return;
 
         var choice = await _dialogs.ChooseAsync("Duplicate project",
@@ -307,7 +307,7 @@ public sealed partial class ProjectsViewModel : PageViewModel
         var warning =
             $"Permanently delete \"{row.Name}\" with its {row.Records} records, templates and copied photos?\n\n" +
             "A backup is saved to the Backups folder first, so it can be restored later.";
-        if (!await _dialogs.ConfirmAsync("Delete project", warning, "Delete project", danger: true)) return;
+        if (!await _dialogs.ConfirmAsync("Delete project", warning, "Delete project", destructive: true)) return;
 
         await RunAsync("Could not delete the project", async () =>
         {

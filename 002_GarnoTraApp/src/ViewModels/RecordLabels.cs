@@ -13,7 +13,7 @@ public static class RecordLabels
         RecordPrintStatus.Pending            => "Pending",
         RecordPrintStatus.Submitted          => "Sent to printer",
         RecordPrintStatus.Printed            => "Printed",
-        RecordPrintStatus.ReprintRequested   => "Reprint required",
+        RecordPrintStatus.ReprintRequired   => "Reprint required",
         _                                    => s.ToString(),
     };
 }

@@ -41,7 +41,7 @@ public sealed partial class RecordRowViewModel : ObservableObject
     /// </summary>
     public bool IsPending     => Row.PrintStatus == RecordPrintStatus.Pending;
     public bool IsPrinted     => Row.PrintStatus == RecordPrintStatus.Printed;
-    public bool IsReprint     => Row.PrintStatus == RecordPrintStatus.ReprintRequested;
+    public bool IsReprint     => Row.PrintStatus == RecordPrintStatus.ReprintRequired;
     public bool IsSubmitted   => Row.PrintStatus == RecordPrintStatus.Submitted;
 
     /// <summary>Whether this row is ticked, for the bulk-action checkboxes.</summary>

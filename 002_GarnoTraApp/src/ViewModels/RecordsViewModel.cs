@@ -31,7 +31,7 @@ public sealed partial class RecordsViewModel : ProjectScopedPage
         new(RecordStatusFilter.All, "All records"),
         new(RecordStatusFilter.Pending, "Pending"),
         new(RecordStatusFilter.ReprintRequired, "Reprint required"),
-        new(RecordStatusFilter.SentToPrinter, "Sent to printer"),
+        new(RecordStatusFilter.Submitted, "Sent to printer"),
         new(RecordStatusFilter.Printed, "Printed"),
         new(RecordStatusFilter.MissingPhoto, "Missing photo"),
     ];
@@ -424,7 +424,7 @@ public sealed partial class RecordsViewModel : ProjectScopedPage
             return;
         }
 
-        if (!await _dialogs.ConfirmAsync("Remove photo", $"Remove the photo from {row.ExternalId}?", "Remove", danger: true))
+        if (!await _dialogs.ConfirmAsync("Remove photo", $"Remove the photo from {row.ExternalId}?", "Remove", destructive: true))
         {
             return;
         }
@@ -468,7 +468,7 @@ public sealed partial class RecordsViewModel : ProjectScopedPage
         }
 
         var noun = ids.Count == 1 ? "this record" : $"{ids.Count} records";
-        if (!await _dialogs.ConfirmAsync("Delete records", $"Delete {noun}? This cannot be undone.", "Delete", danger: true))
+        if (!await _dialogs.ConfirmAsync("Delete records", $"Delete {noun}? This cannot be undone.", "Delete", destructive: true))
         {
             return;
         }

@@ -95,8 +95,8 @@ public sealed partial class SettingsViewModel : PageViewModel
 
     public string LicenseHeadline => License.State switch
     {
-        LicenseState.Licensed => "Licensed",
-        LicenseState.Unlicensed or LicenseState.Evaluation => "Evaluation mode",
+        LicenseState.Valid => "Licensed",
+        LicenseState.None => "Evaluation mode",
         LicenseState.Expired => "Licence expired",
         _ => "Licence not valid"
     };

@@ -108,7 +108,7 @@ public sealed partial class TemplatesViewModel : ProjectScopedPage
             if (option.Design is not { } design) continue;
             // Rendering runs off the UI thread; the PNG bytes come back through the continuation,
             // and only the Bitmap is built on the UI thread.
-            Task.Run(() => CardDesigns.RenderPreviewPng(design, CardFace.Front, widthPixels: 90))
+            Task.Run(() => CardDesigns.RenderPreviewPng(design, CardFace.Front, dpi: 90))
                 .ContinueWith(t =>
                 {
                     // A failed or faulted render is logged and skipped, so that design simply
@@ -248,7 +248,7 @@ public sealed partial class TemplatesViewModel : ProjectScopedPage
             projectId, NewName, format.WidthMm, format.HeightMm, design.Orientation, design.HasBack));
 
         // Re-read the card (its version) and write the design's content into it.
-        var loaded = await _templates.GetAsync(created.Id);
+        var loaded = await _templates.GetAsync(created.Id) ?? throw new NotFoundException("The new card template could not be read back.");
         var document = design.CreateDocument(created.Name);
         // Asset files the design refers to are imported into the project before the document is
         // saved.

@@ -8,7 +8,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
 using GarnoTra.App.Services;
-using GarnoTra.App.ViewModels.Studio;
 using GarnoTra.Core.Designer;
 using GarnoTra.Core.Domain;
 using GarnoTra.Core.Services;
@@ -222,7 +221,7 @@ public sealed partial class DesignerViewModel : PageViewModel, IDesignSurfaceHos
         ErrorMessage = null;
         try
         {
-            var loaded = await _templates.GetAsync(templateId);
+            var loaded = await _templates.GetAsync(templateId) ?? throw new NotFoundException("This card template no longer exists.");
             TemplateId = templateId;
             ProjectId = loaded.Summary.ProjectId;
             // The project name is shown only when the template belongs to the currently open
@@ -257,7 +256,7 @@ public sealed partial class DesignerViewModel : PageViewModel, IDesignSurfaceHos
             PreviewOptions.Clear();
             PreviewOptions.Add(new(null, "Design view (no record)"));
             // Only the first 200 active records are offered for preview.
-            var records = await _records.QueryAsync(new RecordQuery(ProjectId, null, RecordStatusFilter.Active, 0, 200));
+            var records = await _records.QueryAsync(new RecordQuery(ProjectId, null, RecordStatusFilter.All, 0, 200));
             foreach (var row in records.Items)
             {
                 var label = string.IsNullOrWhiteSpace(row.DisplayName) ? row.ExternalId : row.ExternalId + " — " + row.DisplayName;
@@ -932,7 +931,7 @@ public sealed partial class DesignerViewModel : PageViewModel, IDesignSurfaceHos
 
     /// <summary>Resolves a project-relative path through the project's file resolver.</summary>
     /// <param name="path">File path relative to the project folder.</param>
-    private string? ResolveFile(string? path) => ProjectFiles.Resolver(_templates, ProjectId).Invoke(path);
+    private string? ResolveFile(string? path) => path is null ? null : ProjectFiles.Resolver(_templates, ProjectId).Invoke(path);
 
     private void RunChecks()
     {

@@ -1,0 +1,8 @@
+using GarnoTra.Core.Services;
+
+namespace GarnoTra.App.Services;
+
+public sealed class SystemClock : IClock
+{
+    public DateTime UtcNow => DateTime.UtcNow;
+}
