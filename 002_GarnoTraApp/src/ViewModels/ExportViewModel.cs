@@ -614,6 +614,11 @@ public sealed partial class ExportViewModel : ProjectScopedPage
             // choices.
             await LoadAsync();
         }
+        catch (OperationCanceledException)
+        {
+            // A cancel while the records are still being read throws instead of returning a result.
+            ShowResult(new ExportResult(request.OutputFolder, [], 0, [], Cancelled: true, IsEvaluation));
+        }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             _logger.LogError(ex, "Export could not write files");

@@ -1,11 +1,5 @@
 using System.Globalization;
-using System.Threading.Channels;
-using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
-using CommunityToolkit.Mvvm.Input;
-using Microsoft.Extensions.Logging;
-using GarnoTra.App.Services;
-using GarnoTra.Core;
 using GarnoTra.Core.Domain;
 using GarnoTra.Core.Services;
 using GarnoTra.Core.Text;

@@ -3,6 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.Documents;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
+using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
@@ -32,21 +33,8 @@ namespace GarnoTra.App.Views
                     {
                         new Border
                         {
-                            // Each of the three licence banners has its own visibility flag. If
-                            // more than one flag is true, the banners stack in this order, so any
-                            // rule that only one shows at a time has to live in the view model.
                             Classes = { "banner", "warning" },
-                            [!Visual.IsVisibleProperty] = new Binding("IsEvalActive"),
-                            Child = new TextBlock
-                            {
-                                [!TextBlock.TextProperty] = new Binding("EvalBannerText"),
-                                TextWrapping = TextWrapping.Wrap,
-                            },
-                        },
-                        new Border
-                        {
-                            Classes = { "banner", "warning" },
-                            [!Visual.IsVisibleProperty] = new Binding("IsEvalOffered"),
+                            [!Visual.IsVisibleProperty] = new Binding("IsEvaluation"),
                             Child = new TextBlock
                             {
                                 TextWrapping = TextWrapping.Wrap,
@@ -55,11 +43,21 @@ namespace GarnoTra.App.Views
                         },
                         new Border
                         {
-                            Classes = { "banner", "error" },
-                            [!Visual.IsVisibleProperty] = new Binding("IsEvalExpired"),
+                            Classes = { "banner", "warning" },
+                            [!Visual.IsVisibleProperty] = new Binding("IsPrintingUnavailable"),
                             Child = new TextBlock
                             {
-                                [!TextBlock.TextProperty] = new Binding("EvalExpiredText"),
+                                [!TextBlock.TextProperty] = new Binding("UnavailableReason"),
+                                TextWrapping = TextWrapping.Wrap,
+                            },
+                        },
+                        new Border
+                        {
+                            Classes = { "banner", "error" },
+                            [!Visual.IsVisibleProperty] = new Binding("HasError"),
+                            Child = new TextBlock
+                            {
+                                [!TextBlock.TextProperty] = new Binding("ErrorMessage"),
                                 TextWrapping = TextWrapping.Wrap,
                             },
                         },
@@ -97,7 +95,7 @@ namespace GarnoTra.App.Views
                         // the printer dialog inside it is hidden with it. The "What to print" card
                         // below stays visible either way.
                         Classes = { "card" },
-                        [!Visual.IsVisibleProperty] = new Binding("IsPrintingSupported"),
+                        [!Visual.IsVisibleProperty] = new Binding("IsPrintingAvailable"),
                         Child = new StackPanel
                         {
                             Spacing = 12,
@@ -123,7 +121,7 @@ namespace GarnoTra.App.Views
                                                 Spacing = 6,
                                                 Children =
                                                 {
-                                                    new PathIcon { Data = this.FindResource("Icon.Plus") as Geometry },
+                                                    new PathIcon { [!PathIcon.DataProperty] = new DynamicResourceExtension("Icon.Plus") },
                                                     new TextBlock { Text = "Add printer" },
                                                 },
                                             },
@@ -134,13 +132,13 @@ namespace GarnoTra.App.Views
                                 {
                                     Classes = { "muted" },
                                     TextWrapping = TextWrapping.Wrap,
-                                    [!Visual.IsVisibleProperty] = new Binding("HasNoPrinters"),
+                                    [!Visual.IsVisibleProperty] = new Binding("HasNoProfiles"),
                                     Text = "Add your card printer first. Install the printer's Windows driver (for the Zebra ZC300: from zebra.com), then click Add printer.",
                                 },
                                 new StackPanel
                                 {
                                     Spacing = 8,
-                                    [!Visual.IsVisibleProperty] = new Binding("HasPrinters"),
+                                    [!Visual.IsVisibleProperty] = new Binding("HasProfiles"),
                                     Children =
                                     {
                                         new Grid
@@ -156,10 +154,10 @@ namespace GarnoTra.App.Views
                                                 {
                                                     // ComboBox.SelectedItem binds two-way by default in
                                                     // Avalonia, so picking an entry writes
-                                                    // SelectedPrinter back to the view model. That
+                                                    // SelectedProfile back to the view model. That
                                                     // changes what the summary, Edit and Remove act on.
-                                                    [!ItemsControl.ItemsSourceProperty] = new Binding("Printers"),
-                                                    [!ComboBox.SelectedItemProperty] = new Binding("SelectedPrinter"),
+                                                    [!ItemsControl.ItemsSourceProperty] = new Binding("Profiles"),
+                                                    [!ComboBox.SelectedItemProperty] = new Binding("SelectedProfile"),
                                                     HorizontalAlignment = HorizontalAlignment.Stretch,
                                                 },
                                                 new Button
@@ -174,14 +172,14 @@ namespace GarnoTra.App.Views
                                                     [Grid.ColumnProperty] = 4,
                                                     Classes = { "link" },
                                                     Content = "Remove…",
-                                                    [!Button.CommandProperty] = new Binding("RemovePrinterCommand"),
+                                                    [!Button.CommandProperty] = new Binding("DeletePrinterCommand"),
                                                 },
                                             },
                                         },
                                         new TextBlock
                                         {
                                             Classes = { "caption" },
-                                            [!TextBlock.TextProperty] = new Binding("SelectedPrinterSummary"),
+                                            [!TextBlock.TextProperty] = new Binding("ProfileInfo"),
                                             TextWrapping = TextWrapping.Wrap,
                                         },
                                         new Border
@@ -204,16 +202,16 @@ namespace GarnoTra.App.Views
                                                 {
                                                     // The checkbox is a separate setting from the
                                                     // button. It only takes effect through whatever the
-                                                    // test-card command reads from PrintTestBothSides at
+                                                    // test-card command reads from TestIncludesBack at
                                                     // the moment it runs.
                                                     Classes = { "secondary" },
                                                     Content = "Print test card",
-                                                    [!Button.CommandProperty] = new Binding("PrintTestCardCommand"),
+                                                    [!Button.CommandProperty] = new Binding("TestPrintCommand"),
                                                 },
                                                 new CheckBox
                                                 {
                                                     Content = "Include back (two-sided printers)",
-                                                    [!CheckBox.IsCheckedProperty] = new Binding("PrintTestBothSides"),
+                                                    [!CheckBox.IsCheckedProperty] = new Binding("TestIncludesBack"),
                                                 },
                                             },
                                         },
@@ -262,7 +260,7 @@ namespace GarnoTra.App.Views
                                                 new TextBlock { Classes = { "label" }, Text = "Template" },
                                                 new ComboBox
                                                 {
-                                                    [!ItemsControl.ItemsSourceProperty] = new Binding("PrintTemplates"),
+                                                    [!ItemsControl.ItemsSourceProperty] = new Binding("Templates"),
                                                     [!ComboBox.SelectedItemProperty] = new Binding("SelectedTemplate"),
                                                     HorizontalAlignment = HorizontalAlignment.Stretch,
                                                     ItemTemplate = new FuncDataTemplate<TemplateSummary>((_, _) => BuildTemplateItem()),
@@ -286,8 +284,8 @@ namespace GarnoTra.App.Views
                                                 new TextBlock { Classes = { "label" }, Text = "Records" },
                                                 new ComboBox
                                                 {
-                                                    [!ItemsControl.ItemsSourceProperty] = new Binding("Batches"),
-                                                    [!ComboBox.SelectedItemProperty] = new Binding("SelectedBatch"),
+                                                    [!ItemsControl.ItemsSourceProperty] = new Binding("Scopes"),
+                                                    [!ComboBox.SelectedItemProperty] = new Binding("SelectedScope"),
                                                     HorizontalAlignment = HorizontalAlignment.Stretch,
                                                 },
                                             },
@@ -300,10 +298,9 @@ namespace GarnoTra.App.Views
                                                 new TextBlock { Classes = { "label" }, Text = "Sides" },
                                                 new ComboBox
                                                 {
-                                                    [!ItemsControl.ItemsSourceProperty] = new Binding("Sides"),
-                                                    [!ComboBox.SelectedItemProperty] = new Binding("SelectedSideKey"),
+                                                    [!ItemsControl.ItemsSourceProperty] = new Binding("SideOptions"),
+                                                    [!ComboBox.SelectedItemProperty] = new Binding("SelectedSides"),
                                                     HorizontalAlignment = HorizontalAlignment.Stretch,
-                                                    [!InputElement.IsEnabledProperty] = new Binding("CanEditPrintSetup"),
                                                 },
                                             },
                                         },
@@ -325,7 +322,7 @@ namespace GarnoTra.App.Views
 
         /// <summary>
         /// The printer dialog is an inline panel, not a separate window. It is shown and hidden
-        /// through IsPrinterDialogOpen, so the rest of the page stays usable behind it unless the
+        /// through IsSetupOpen, so the rest of the page stays usable behind it unless the
         /// view model blocks it. Its background comes from a DynamicResource and follows a theme
         /// change while the panel is open.
         /// </summary>
@@ -335,7 +332,7 @@ namespace GarnoTra.App.Views
             {
                 Classes = { "card" },
                 [!Border.BackgroundProperty] = new DynamicResourceExtension("Brush.SurfaceAlt"),
-                [!Visual.IsVisibleProperty] = new Binding("IsPrinterDialogOpen"),
+                [!Visual.IsVisibleProperty] = new Binding("IsSetupOpen"),
                 Child = new StackPanel
                 {
                     Spacing = 10,
@@ -347,7 +344,7 @@ namespace GarnoTra.App.Views
                             // adding and editing a printer.
                             Classes = { "body" },
                             FontWeight = FontWeight.SemiBold,
-                            [!TextBlock.TextProperty] = new Binding("PrinterDialogTitle"),
+                            [!TextBlock.TextProperty] = new Binding("SetupTitle"),
                         },
                         new Grid
                         {
@@ -365,8 +362,8 @@ namespace GarnoTra.App.Views
                                         new TextBlock { Classes = { "label" }, Text = "Windows printer" },
                                         new ComboBox
                                         {
-                                            [!ItemsControl.ItemsSourceProperty] = new Binding("WindowsPrinters"),
-                                            [!ComboBox.SelectedItemProperty] = new Binding("SelectedWindowsPrinter"),
+                                            [!ItemsControl.ItemsSourceProperty] = new Binding("InstalledPrinters"),
+                                            [!ComboBox.SelectedItemProperty] = new Binding("FormPrinter"),
                                             HorizontalAlignment = HorizontalAlignment.Stretch,
                                             ItemTemplate = new FuncDataTemplate<string>((_, _) => BuildWindowsPrinterItem()),
                                         },
@@ -380,7 +377,7 @@ namespace GarnoTra.App.Views
                                         new TextBlock { Classes = { "label" }, Text = "Name in GarnoTra" },
                                         new TextBox
                                         {
-                                            [!TextBox.TextProperty] = new Binding("PrinterName"),
+                                            [!TextBox.TextProperty] = new Binding("FormName"),
                                             MaxLength = 120,
                                         },
                                     },
@@ -405,8 +402,8 @@ namespace GarnoTra.App.Views
                                         new TextBlock { Classes = { "label" }, Text = "Resolution" },
                                         new ComboBox
                                         {
-                                            [!ItemsControl.ItemsSourceProperty] = new Binding("Resolutions"),
-                                            [!ComboBox.SelectedItemProperty] = new Binding("SelectedResolution"),
+                                            [!ItemsControl.ItemsSourceProperty] = new Binding("DpiOptions"),
+                                            [!ComboBox.SelectedItemProperty] = new Binding("FormDpi"),
                                             HorizontalAlignment = HorizontalAlignment.Stretch,
                                         },
                                     },
@@ -419,7 +416,7 @@ namespace GarnoTra.App.Views
                                         new TextBlock { Classes = { "label" }, Text = "Offset X (mm, + = right)" },
                                         new NumericUpDown
                                         {
-                                            [!NumericUpDown.ValueProperty] = new Binding("OffsetX"),
+                                            [!NumericUpDown.ValueProperty] = new Binding("FormOffsetX"),
                                             Minimum = -10m,
                                             Maximum = 10m,
                                             Increment = 0.1m,
@@ -435,7 +432,7 @@ namespace GarnoTra.App.Views
                                         new TextBlock { Classes = { "label" }, Text = "Offset Y (mm, + = down)" },
                                         new NumericUpDown
                                         {
-                                            [!NumericUpDown.ValueProperty] = new Binding("OffsetY"),
+                                            [!NumericUpDown.ValueProperty] = new Binding("FormOffsetY"),
                                             Minimum = -10m,
                                             Maximum = 10m,
                                             Increment = 0.1m,
@@ -448,12 +445,12 @@ namespace GarnoTra.App.Views
                         new CheckBox
                         {
                             Content = "Two-sided printing verified (dual-sided printer: a test card printed both sides correctly)",
-                            [!CheckBox.IsCheckedProperty] = new Binding("TwoSidedVerified"),
+                            [!CheckBox.IsCheckedProperty] = new Binding("FormDuplex"),
                         },
                         new CheckBox
                         {
                             Content = "Use this printer by default",
-                            [!CheckBox.IsCheckedProperty] = new Binding("PrinterIsDefault"),
+                            [!CheckBox.IsCheckedProperty] = new Binding("FormDefault"),
                         },
                         new TextBlock
                         {
@@ -464,10 +461,10 @@ namespace GarnoTra.App.Views
                         new Border
                         {
                             Classes = { "banner", "error" },
-                            [!Visual.IsVisibleProperty] = new Binding("HasPrinterDialogError"),
+                            [!Visual.IsVisibleProperty] = new Binding("HasFormError"),
                             Child = new TextBlock
                             {
-                                [!TextBlock.TextProperty] = new Binding("PrinterDialogError"),
+                                [!TextBlock.TextProperty] = new Binding("FormError"),
                                 TextWrapping = TextWrapping.Wrap,
                             },
                         },
@@ -484,13 +481,13 @@ namespace GarnoTra.App.Views
                                     // ends up as the rightmost button.
                                     Classes = { "secondary" },
                                     Content = "Cancel",
-                                    [!Button.CommandProperty] = new Binding("CancelPrinterDialogCommand"),
+                                    [!Button.CommandProperty] = new Binding("CancelSetupCommand"),
                                 },
                                 new Button
                                 {
                                     Classes = { "primary" },
                                     Content = "Save printer",
-                                    [!Button.CommandProperty] = new Binding("SavePrinterDialogCommand"),
+                                    [!Button.CommandProperty] = new Binding("SavePrinterCommand"),
                                 },
                             },
                         },
@@ -526,7 +523,7 @@ namespace GarnoTra.App.Views
                                 new TextBlock
                                 {
                                     Classes = { "body" },
-                                    [!TextBlock.TextProperty] = new Binding("BatchSummary"),
+                                    [!TextBlock.TextProperty] = new Binding("Summary"),
                                     TextWrapping = TextWrapping.Wrap,
                                 },
                                 new Button
@@ -542,7 +539,7 @@ namespace GarnoTra.App.Views
                                         Spacing = 6,
                                         Children =
                                         {
-                                            new PathIcon { Data = this.FindResource("Icon.Printer") as Geometry },
+                                            new PathIcon { [!PathIcon.DataProperty] = new DynamicResourceExtension("Icon.Printer") },
                                             new TextBlock { Text = "Print cards" },
                                         },
                                     },
@@ -555,20 +552,20 @@ namespace GarnoTra.App.Views
                                     {
                                         new ProgressBar
                                         {
-                                            // The bar fills Progress out of Total, starting from
-                                            // 0. For example, Total 50 and Progress 20 fill 40 %.
+                                            // The bar fills ProgressDone out of ProgressTotal,
+                                            // starting from 0. For example, 50 and 20 fill 40 %.
                                             // Height and MinHeight are both 6 so that a theme
                                             // minimum cannot make the bar taller.
                                             Minimum = 0,
-                                            [!ProgressBar.MaximumProperty] = new Binding("Total"),
-                                            [!ProgressBar.ValueProperty] = new Binding("Progress"),
+                                            [!ProgressBar.MaximumProperty] = new Binding("ProgressTotal"),
+                                            [!ProgressBar.ValueProperty] = new Binding("ProgressDone"),
                                             Height = 6,
                                             MinHeight = 6,
                                         },
                                         new TextBlock
                                         {
                                             Classes = { "caption" },
-                                            [!TextBlock.TextProperty] = new Binding("ProgressLabel"),
+                                            [!TextBlock.TextProperty] = new Binding("ProgressText"),
                                             TextWrapping = TextWrapping.Wrap,
                                         },
                                         new Button
@@ -584,10 +581,10 @@ namespace GarnoTra.App.Views
                             },
                         },
                     },
-                    new Border
+                    WithResultTone(new Border
                     {
-                        Classes = { "banner", "success" },
-                        [!Visual.IsVisibleProperty] = new Binding("PromptCalibratePass"),
+                        Classes = { "banner" },
+                        [!Visual.IsVisibleProperty] = new Binding("HasResult"),
                         Child = new StackPanel
                         {
                             Spacing = 6,
@@ -595,35 +592,35 @@ namespace GarnoTra.App.Views
                             {
                                 new TextBlock
                                 {
-                                    // The success banner shows whenever PromptCalibratePass is
-                                    // true. Its confirm button has its own flag,
-                                    // CalibratePassPromptVisible, so the title and message can
+                                    // The result banner shows whenever HasResult is true, green
+                                    // when ResultOk, amber otherwise. Its mark-printed button has
+                                    // its own flag, CanMarkPrinted, so the title and message can
                                     // stay on screen while the button is hidden.
                                     Classes = { "body" },
                                     FontWeight = FontWeight.SemiBold,
-                                    [!TextBlock.TextProperty] = new Binding("CalibratePassPromptTitle"),
+                                    [!TextBlock.TextProperty] = new Binding("ResultTitle"),
                                     TextWrapping = TextWrapping.Wrap,
                                 },
                                 new TextBlock
                                 {
                                     Classes = { "caption" },
-                                    [!TextBlock.TextProperty] = new Binding("CalibratePassPromptMessage"),
+                                    [!TextBlock.TextProperty] = new Binding("ResultDetail"),
                                     TextWrapping = TextWrapping.Wrap,
                                 },
                                 new Button
                                 {
                                     Classes = { "secondary" },
                                     Content = "Cards are fine — mark as Printed",
-                                    [!Button.CommandProperty] = new Binding("ConfirmCalibrateCommand"),
-                                    [!Visual.IsVisibleProperty] = new Binding("CalibratePassPromptVisible"),
+                                    [!Button.CommandProperty] = new Binding("MarkPrintedCommand"),
+                                    [!Visual.IsVisibleProperty] = new Binding("CanMarkPrinted"),
                                 },
                             },
                         },
-                    },
+                    }),
                     new Border
                     {
                         Classes = { "card" },
-                        [!Visual.IsVisibleProperty] = new Binding("HasCalibrateIssues"),
+                        [!Visual.IsVisibleProperty] = new Binding("HasIssues"),
                         Child = new StackPanel
                         {
                             Spacing = 8,
@@ -640,7 +637,7 @@ namespace GarnoTra.App.Views
                                     [!TextBlock.ForegroundProperty] = new DynamicResourceExtension("Brush.Warning"),
                                     Inlines = new InlineCollection
                                     {
-                                        new Run { [!Run.TextProperty] = new Binding("CalibrateIssueCount") },
+                                        new Run { [!Run.TextProperty] = new Binding("IssueCount") },
                                         new Run { Text = " warning(s)" },
                                     },
                                 },
@@ -649,7 +646,7 @@ namespace GarnoTra.App.Views
                                     MaxHeight = 240,
                                     Content = new ItemsControl
                                     {
-                                        [!ItemsControl.ItemsSourceProperty] = new Binding("CalibratePassPromptIssues"),
+                                        [!ItemsControl.ItemsSourceProperty] = new Binding("Issues"),
                                         ItemTemplate = new FuncDataTemplate<string>((_, _) => BuildIssueItem()),
                                     },
                                 },
@@ -659,7 +656,7 @@ namespace GarnoTra.App.Views
                     new Border
                     {
                         Classes = { "card" },
-                        [!Visual.IsVisibleProperty] = new Binding("HasJobs"),
+                        [!Visual.IsVisibleProperty] = new Binding("HasHistory"),
                         Child = new StackPanel
                         {
                             Spacing = 8,
@@ -668,7 +665,7 @@ namespace GarnoTra.App.Views
                                 new TextBlock { Classes = { "h2" }, Text = "Recent print jobs" },
                                 new ItemsControl
                                 {
-                                    [!ItemsControl.ItemsSourceProperty] = new Binding("Jobs"),
+                                    [!ItemsControl.ItemsSourceProperty] = new Binding("History"),
                                     ItemTemplate = new FuncDataTemplate<PrintJobItem>((_, _) => BuildJobItem()),
                                 },
                             },
@@ -676,6 +673,16 @@ namespace GarnoTra.App.Views
                     },
                 },
             };
+        }
+
+        /// <summary>
+        /// The result banner's tone: the "success" class after a clean run, "warning" otherwise.
+        /// </summary>
+        private static Border WithResultTone(Border banner)
+        {
+            banner.BindClass("success", new Binding("ResultOk"), null!);
+            banner.BindClass("warning", new Binding("!ResultOk"), null!);
+            return banner;
         }
     }
 }

@@ -39,6 +39,8 @@ public sealed class ExportService(
             ? SheetLayout.Compute(doc.WidthMm, doc.HeightMm, request.Sheet ?? SheetOptions.Default)
             : null;
         List<RecordRow> rows = await LoadRecordsAsync(request, ct).ConfigureAwait(false);
+        // The chosen folder (the page's default one under Exports, too) need not exist yet.
+        Directory.CreateDirectory(request.OutputFolder);
 
         var job = new Job(request, template.Summary.Name, doc, faces, grid, rows,
             request.OutputFolder, progress, ct) with

@@ -1,0 +1,8 @@
+using Avalonia.Controls;
+
+namespace GarnoTra.App.Views;
+
+public partial class ExportView : UserControl
+{
+    public ExportView() => InitializeComponent();
+}

@@ -1,0 +1,8 @@
+using Avalonia.Controls;
+
+namespace GarnoTra.App.Views;
+
+public partial class ProjectsView : UserControl
+{
+    public ProjectsView() => InitializeComponent();
+}
