@@ -19,7 +19,7 @@ public sealed partial class FieldEditViewModel : ObservableObject
         // calendar date, Number/Photo aren't free text at all.
         Hint     = def.Type switch
         {
-            CustomFieldType.Date  => "Date, e.g. 31/12/1990",
+            CustomFieldType.Date  => "Date, e.g. 1990-12-31",
             CustomFieldType.Number => "Number",
             CustomFieldType.Photo => "Photo file name",
             _                     => "",
