@@ -46,7 +46,7 @@ public interface IMachineIdentity
 }
 
 /// <summary>
-/// Who registers an activation. Name and email are required; the contact number is optional.
+/// Who registers an activation: name, email and contact number, as the activation form asks for them.
 /// </summary>
 public sealed record ActivationDetails(string Name, string Email, string? ContactNo)
 {
@@ -62,7 +62,10 @@ public sealed record ActivationDetails(string Name, string Email, string? Contac
         var at = email.IndexOf('@');
         if (at < 1 || email.LastIndexOf('.') < at + 2 || email.EndsWith('.') || email.Any(char.IsWhiteSpace))
             return "Please enter a valid email address.";
-        if (ContactNo is { } contact && contact.Trim().Length > 40)
+        var contact = (ContactNo ?? "").Trim();
+        if (contact.Length == 0)
+            return "Please enter a contact number.";
+        if (contact.Length > 40)
             return "The contact number is too long (40 characters at most).";
         return null;
     }

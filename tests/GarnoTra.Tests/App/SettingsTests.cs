@@ -71,7 +71,7 @@ public sealed class SettingsTests
         var page = await PageAsync(host);
 
         page.LicenseKey = "not a licence";
-        page.Email = "ann@example.com";
+        (page.Email, page.ContactNo) = ("ann@example.com", "555 0100");
         await page.ActivateCommand.ExecuteAsync(null);
         Assert.Equal("Please enter the name the licence is registered to.", page.LicenseError);
 
@@ -91,7 +91,7 @@ public sealed class SettingsTests
         {
             var page = await PageAsync(host);
             Assert.False(page.CanLoadLicenseFile);
-            (page.LicenseKey, page.RegisteredTo, page.Email) = ("TEST-1234-5678-ABCD", "Ann Example", "ann@example.com");
+            (page.LicenseKey, page.RegisteredTo, page.Email, page.ContactNo) = ("TEST-1234-5678-ABCD", "Ann Example", "ann@example.com", "555 0100");
             await page.ActivateCommand.ExecuteAsync(null);
             Assert.Equal(KeyServerStub.ErrorText, page.LicenseError);
             Assert.False(page.IsLicensed);
@@ -104,7 +104,7 @@ public sealed class SettingsTests
         using (var host = await DataHost.StartAsync(OnServer(new Uri($"http://127.0.0.1:{port}/"))))
         {
             var page = await PageAsync(host);
-            (page.LicenseKey, page.RegisteredTo, page.Email) = ("TEST-1234-5678-ABCD", "Ann Example", "ann@example.com");
+            (page.LicenseKey, page.RegisteredTo, page.Email, page.ContactNo) = ("TEST-1234-5678-ABCD", "Ann Example", "ann@example.com", "555 0100");
             await page.ActivateCommand.ExecuteAsync(null);
             Assert.Equal(KeyServerClient.UnreachableMessage, page.LicenseError);
         }

@@ -37,12 +37,13 @@ public class LicensingTests
     }
 
     [Fact]
-    public void Activation_details_need_a_name_and_email()
+    public void Activation_details_need_a_name_email_and_contact()
     {
-        Assert.NotNull(new ActivationDetails(" ", "a@b.co", null).Problem());
-        Assert.NotNull(new ActivationDetails("Ana", "not-an-email", null).Problem());
-        var ok = new ActivationDetails(" Ana ", " a@b.co ", " ");
+        Assert.NotNull(new ActivationDetails(" ", "a@b.co", "555").Problem());
+        Assert.NotNull(new ActivationDetails("Ana", "not-an-email", "555").Problem());
+        Assert.NotNull(new ActivationDetails("Ana", "a@b.co", " ").Problem());
+        var ok = new ActivationDetails(" Ana ", " a@b.co ", " 555 ");
         Assert.Null(ok.Problem());
-        Assert.Equal(new ActivationDetails("Ana", "a@b.co", null), ok.Normalized());
+        Assert.Equal(new ActivationDetails("Ana", "a@b.co", "555"), ok.Normalized());
     }
 }
