@@ -192,9 +192,9 @@ public partial class DesignerView : UserControl
         _fieldPress = null;
         _fieldPressed = null;
 
-        var data = new DataObject();
-        data.Set("GarnoTra.Field", field.Key);
-        await DragDrop.DoDragDrop(e, data, DragDropEffects.Copy);
+        var data = new DataTransfer();
+        data.Add(DataTransferItem.Create(DesignSurface.FieldFormat, field.Key));
+        await DragDrop.DoDragDropAsync(e, data, DragDropEffects.Copy);
     }
 
     private void OnFieldReleased(object? sender, PointerReleasedEventArgs e)

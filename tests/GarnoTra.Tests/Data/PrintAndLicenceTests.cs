@@ -13,7 +13,7 @@ namespace GarnoTra.Tests.Data;
 
 public class PrintAndLicenceTests
 {
-    private static readonly ActivationDetails Ann = new("Ann Example", "ann@example.com", null);
+    private static readonly ActivationDetails Ann = new("Ann Example", "ann@example.com", "555 0100");
 
     [Fact]
     public async Task Print_jobs_are_recorded_and_summed_up_on_the_dashboard()

@@ -171,10 +171,12 @@ public sealed partial class DesignerViewModel : PageViewModel, IDesignSurfaceHos
     partial void OnTemplateNameChanged(string value) => OnPropertyChanged(nameof(Title));
 
     /// <summary>
-    /// Selection ids belong to one face, so switching faces empties the selection.
+    /// Selection ids and layers belong to one face, so switching faces lists the new face's layers
+    /// and empties the selection.
     /// </summary>
     partial void OnFaceChanged(CardFace value)
     {
+        RebuildLayers();
         SetSelection(System.Array.Empty<Guid>());
         RaiseFace();
     }
@@ -255,7 +257,7 @@ public sealed partial class DesignerViewModel : PageViewModel, IDesignSurfaceHos
 
             PreviewOptions.Clear();
             PreviewOptions.Add(new(null, "Design view (no record)"));
-            // Only the first 200 active records are offered for preview.
+            // Only the first 200 records are offered for preview.
             var records = await _records.QueryAsync(new RecordQuery(ProjectId, null, RecordStatusFilter.All, 0, 200));
             foreach (var row in records.Items)
             {
