@@ -26,7 +26,11 @@ public sealed partial class MappingColumnViewModel : ObservableObject
         // every type a suggestion can carry.
         _type = types.First(t => t.Value == suggestion.Type);
         _required = suggestion.Required;
+        Types = types;
     }
+
+    /// <summary>The type dropdown's options; the row's own, so they stay while the page is detached.</summary>
+    public IReadOnlyList<FieldTypeOption> Types { get; }
 
     public int Index { get; }
     public string Header { get; }

@@ -5,6 +5,7 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Data.Converters;
+using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
@@ -17,6 +18,8 @@ namespace GarnoTra.App.Views;
 
 public partial class ImportView : UserControl
 {
+    public ImportView() => BuildLayout();
+
     private void BuildLayout()
     {
         // These styles are added to this control's own Styles collection, so they apply only
@@ -100,7 +103,7 @@ public partial class ImportView : UserControl
                     {
                         Step("1  File", "IsFileStep"),
                         Step("2  Sheet & header", "IsSheetStep"),
-                        Step("3  Columns", "IsColumnsStep"),
+                        Step("3  Columns", "IsMappingStep"),
                         Step("4  Review", "IsReviewStep"),
                         Step("5  Done", "IsDoneStep"),
                     },
@@ -141,23 +144,23 @@ public partial class ImportView : UserControl
                 Spacing = 6,
                 Children =
                 {
-                    new TextBlock { Classes = { "body" }, [!TextBlock.TextProperty] = new Binding("BusyMessage") },
+                    new TextBlock { Classes = { "body" }, [!TextBlock.TextProperty] = new Binding("BusyText") },
                     new ProgressBar { IsIndeterminate = true, Height = 4, MinHeight = 4 },
                 },
             },
         };
 
-        // The banner is shown only when ErrorMessage is neither null nor empty. Clearing the
+        // The banner is shown only when FileError is neither null nor empty. Clearing the
         // message to an empty string hides it as surely as null does.
         var errorBanner = new Border
         {
             [DockPanel.DockProperty] = Dock.Top,
             Classes = { "banner", "error" },
             Margin = new Thickness(0, 0, 0, 12),
-            [!Visual.IsVisibleProperty] = new Binding("ErrorMessage") { Converter = StringConverters.IsNotNullOrEmpty },
+            [!Visual.IsVisibleProperty] = new Binding("FileError") { Converter = StringConverters.IsNotNullOrEmpty },
             Child = new TextBlock
             {
-                [!TextBlock.TextProperty] = new Binding("ErrorMessage"),
+                [!TextBlock.TextProperty] = new Binding("FileError"),
                 TextWrapping = TextWrapping.Wrap,
             },
         };
@@ -233,7 +236,6 @@ public partial class ImportView : UserControl
                         HorizontalAlignment = HorizontalAlignment.Center,
                         Content = "Choose file…",
                         [!Button.CommandProperty] = new Binding("ChooseFileCommand"),
-                        [!InputElement.IsEnabledProperty] = new Binding("CanChooseFile"),
                         Margin = new Thickness(0, 8, 0, 0),
                     },
                     new TextBlock
@@ -260,7 +262,7 @@ public partial class ImportView : UserControl
                 {
                     Classes = { "primary" },
                     Content = "Continue",
-                    [!Button.CommandProperty] = new Binding("ConfirmHeaderCommand"),
+                    [!Button.CommandProperty] = new Binding("ContinueToMappingCommand"),
                 }),
                 new StackPanel
                 {
@@ -274,7 +276,7 @@ public partial class ImportView : UserControl
                         {
                             Classes = { "body" },
                             VerticalAlignment = VerticalAlignment.Center,
-                            Inlines =
+                            Inlines = new InlineCollection
                             {
                                 new Run("File: "),
                                 new Run { [!Run.TextProperty] = new Binding("FileName"), FontWeight = FontWeight.SemiBold },
@@ -284,7 +286,7 @@ public partial class ImportView : UserControl
                         {
                             Orientation = Orientation.Horizontal,
                             Spacing = 8,
-                            [!Visual.IsVisibleProperty] = new Binding("HasMultipleSheets"),
+                            [!Visual.IsVisibleProperty] = new Binding("HasManySheets"),
                             Children =
                             {
                                 new TextBlock { Classes = { "muted" }, Text = "Worksheet", VerticalAlignment = VerticalAlignment.Center },
@@ -314,7 +316,7 @@ public partial class ImportView : UserControl
                     Child = new ListBox
                     {
                         [!ItemsControl.ItemsSourceProperty] = new Binding("PreviewRows"),
-                        [!SelectingItemsControl.SelectedItemProperty] = new Binding("SelectedHeaderRow"),
+                        [!SelectingItemsControl.SelectedItemProperty] = new Binding("HeaderRow"),
                         Background = Brushes.Transparent,
                         [ScrollViewer.HorizontalScrollBarVisibilityProperty] = ScrollBarVisibility.Auto,
                         ItemTemplate = new FuncDataTemplate<PreviewRow>((_, _) => CreatePreviewRowItem()),
@@ -336,16 +338,16 @@ public partial class ImportView : UserControl
             Children =
             {
                 new TextBlock { Classes = { "label" }, Text = "Unique ID column *" },
-                Picker(0, 1, "KeyColumnOptions", "SelectedKeyColumn",
+                Picker(0, 1, "IdOptions", "IdColumn",
                     new FuncDataTemplate<ColumnOption>((_, _) => CreateKeyColumnItem())),
                 new TextBlock { [Grid.ColumnProperty] = 2, Classes = { "label" }, Text = "Name shown in lists" },
-                Picker(2, 1, "OptionalColumnOptions", "SelectedNameColumn",
+                Picker(2, 1, "OptionalOptions", "NameColumn",
                     new FuncDataTemplate<ColumnOption>((_, _) => CreateNameColumnItem())),
                 new TextBlock { [Grid.ColumnProperty] = 4, Classes = { "label" }, Text = "Photo file name column" },
-                Picker(4, 1, "OptionalColumnOptions", "SelectedPhotoColumn",
+                Picker(4, 1, "OptionalOptions", "PhotoColumn",
                     new FuncDataTemplate<ColumnOption>((_, _) => CreatePhotoColumnItem())),
                 new TextBlock { [Grid.RowProperty] = 3, Classes = { "label" }, Text = "IDs that already exist in this project" },
-                Picker(0, 4, "DuplicateOptions", "SelectedDuplicateOption",
+                Picker(0, 4, "DuplicateOptions", "Duplicates",
                     new FuncDataTemplate<DuplicateOption>((_, _) => CreateDuplicateOptionItem())),
                 new TextBlock { [Grid.RowProperty] = 3, [Grid.ColumnProperty] = 2, Classes = { "label" }, Text = "Dates such as 03/04/2026" },
                 Picker(2, 4, "DateOrderOptions", "SelectedDateOrder",
@@ -376,14 +378,14 @@ public partial class ImportView : UserControl
         // the options dock to the top, and the mapping table takes the rest.
         return new DockPanel
         {
-            [!Visual.IsVisibleProperty] = new Binding("IsColumnsStep"),
+            [!Visual.IsVisibleProperty] = new Binding("IsMappingStep"),
             Children =
             {
                 NavigationBar(new Button
                 {
                     Classes = { "primary" },
                     Content = "Check rows",
-                    [!Button.CommandProperty] = new Binding("CheckRowsCommand"),
+                    [!Button.CommandProperty] = new Binding("ValidateCommand"),
                 }),
                 new Border
                 {
@@ -417,7 +419,7 @@ public partial class ImportView : UserControl
                             {
                                 Content = new ItemsControl
                                 {
-                                    [!ItemsControl.ItemsSourceProperty] = new Binding("MappingColumns"),
+                                    [!ItemsControl.ItemsSourceProperty] = new Binding("Columns"),
                                     ItemTemplate = new FuncDataTemplate<MappingColumnViewModel>((_, _) => CreateMappingColumnItem()),
                                 },
                             },
@@ -476,7 +478,7 @@ public partial class ImportView : UserControl
                 {
                     Classes = { "primary" },
                     [!ContentControl.ContentProperty] = new Binding("ImportButtonText"),
-                    [!Button.CommandProperty] = new Binding("ImportCommand"),
+                    [!Button.CommandProperty] = new Binding("ImportNowCommand"),
                     [!InputElement.IsEnabledProperty] = new Binding("CanImport"),
                 }),
                 new UniformGrid
@@ -486,7 +488,7 @@ public partial class ImportView : UserControl
                     Margin = new Thickness(0, 0, 0, 12),
                     Children =
                     {
-                        StatCard("Rows read", "TotalRows", null, true),
+                        StatCard("Rows read", "RowsRead", null, true),
                         StatCard("New", "NewCount", "Brush.Success", true),
                         StatCard("Updates", "UpdateCount", null, true),
                         StatCard("Skipped (exist)", "SkippedCount", null, true),
@@ -573,9 +575,9 @@ public partial class ImportView : UserControl
                     {
                         Classes = { "muted" },
                         HorizontalAlignment = HorizontalAlignment.Center,
-                        Inlines =
+                        Inlines = new InlineCollection
                         {
-                            ResultRun("Result.Added"),
+                            ResultRun("Result.Inserted"),
                             new Run(" added  ·  "),
                             " ",
                             ResultRun("Result.Updated"),
@@ -600,7 +602,7 @@ public partial class ImportView : UserControl
                             {
                                 Classes = { "secondary" },
                                 Content = "Import another file",
-                                [!Button.CommandProperty] = new Binding("ImportAnotherCommand"),
+                                [!Button.CommandProperty] = new Binding("StartOverCommand"),
                             },
                             new Button
                             {
@@ -632,7 +634,7 @@ public partial class ImportView : UserControl
         // BindClass adds or removes "on" as the bound value changes. The styles above that match
         // "step" plus "on" override the plain step background and text colour only because they
         // are added later and are more specific.
-        step.BindClass("on", new Binding(activePath), null);
+        step.BindClass("on", new Binding(activePath), null!);
         return step;
     }
 
@@ -722,5 +724,230 @@ public partial class ImportView : UserControl
     private static Run ResultRun(string path)
     {
         return new Run { [!Run.TextProperty] = new Binding(path) { FallbackValue = "0" } };
+    }
+
+    private static TextBlock LabelItem() => new() { [!TextBlock.TextProperty] = new Binding("Label") };
+
+    private static Control CreateProjectOptionItem() => new TextBlock { [!TextBlock.TextProperty] = new Binding("Name") };
+
+    private static Control CreateKeyColumnItem() => LabelItem();
+
+    private static Control CreateNameColumnItem() => LabelItem();
+
+    private static Control CreatePhotoColumnItem() => LabelItem();
+
+    private static Control CreateDuplicateOptionItem() => LabelItem();
+
+    private static Control CreateDateOrderItem() => LabelItem();
+
+    private static Control CreateFieldTypeItem() => LabelItem();
+
+    private static Control CreateSheetItem()
+    {
+        return new StackPanel
+        {
+            Orientation = Orientation.Horizontal,
+            Spacing = 8,
+            Children =
+            {
+                new TextBlock { [!TextBlock.TextProperty] = new Binding("Name") },
+                new TextBlock { Classes = { "caption" }, VerticalAlignment = VerticalAlignment.Center, [!TextBlock.TextProperty] = new Binding("RowCount") { StringFormat = "{0:N0} rows" } },
+            },
+        };
+    }
+
+    /// <summary>One previewed sheet row: its number, then one fixed-width "cell" per value.</summary>
+    private static Control CreatePreviewRowItem()
+    {
+        return new StackPanel
+        {
+            Orientation = Orientation.Horizontal,
+            Children =
+            {
+                new TextBlock
+                {
+                    Classes = { "caption" },
+                    Width = 36,
+                    VerticalAlignment = VerticalAlignment.Center,
+                    [!TextBlock.TextProperty] = new Binding("RowNumber"),
+                },
+                new ItemsControl
+                {
+                    [!ItemsControl.ItemsSourceProperty] = new Binding("Cells"),
+                    ItemsPanel = new FuncTemplate<Panel?>(() => new StackPanel { Orientation = Orientation.Horizontal }),
+                    ItemTemplate = new FuncDataTemplate<string>((_, _) => new Border
+                    {
+                        Classes = { "cell" },
+                        Child = new TextBlock { [!TextBlock.TextProperty] = new Binding(".") },
+                    }),
+                },
+            },
+        };
+    }
+
+    private static Control CreateMappingErrorItem()
+    {
+        return new TextBlock
+        {
+            TextWrapping = TextWrapping.Wrap,
+            [!TextBlock.TextProperty] = new Binding("."),
+            [!TextBlock.ForegroundProperty] = new DynamicResourceExtension("Brush.Error"),
+        };
+    }
+
+    /// <summary>One mapping row. Columns: ✓ | index | file column | samples | field key | type | required.</summary>
+    private static Control CreateMappingColumnItem()
+    {
+        var grid = new Grid
+        {
+            ColumnDefinitions = new ColumnDefinitions("60,40,200,*,200,160,90"),
+        };
+
+        // MinWidth 0 removes any wider minimum from the style, so the box fits its 60-wide column.
+        var include = new CheckBox { MinWidth = 0 };
+        include.Bind(ToggleButton.IsCheckedProperty, new Binding("Include"));
+        grid.Children.Add(include);
+
+        var index = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
+        index.Classes.Add("caption");
+        index.Bind(TextBlock.TextProperty, new Binding("Index"));
+        Grid.SetColumn(index, 1);
+        grid.Children.Add(index);
+
+        // Trimming stops long names from spilling into the samples column.
+        var header = new TextBlock
+        {
+            FontWeight = FontWeight.Medium,
+            VerticalAlignment = VerticalAlignment.Center,
+            TextTrimming = TextTrimming.CharacterEllipsis,
+            Margin = new Thickness(0, 0, 8, 0),
+        };
+        header.Classes.Add("body");
+        header.Bind(TextBlock.TextProperty, new Binding("Header"));
+        Grid.SetColumn(header, 2);
+        grid.Children.Add(header);
+
+        var samples = new TextBlock
+        {
+            VerticalAlignment = VerticalAlignment.Center,
+            TextTrimming = TextTrimming.CharacterEllipsis,
+            Margin = new Thickness(0, 0, 8, 0),
+        };
+        samples.Classes.Add("caption");
+        samples.Bind(TextBlock.TextProperty, new Binding("Samples"));
+        Grid.SetColumn(samples, 3);
+        grid.Children.Add(samples);
+
+        var fieldKey = new TextBox
+        {
+            Margin = new Thickness(0, 0, 8, 0),
+            MaxLength = 64,
+        };
+        fieldKey.Bind(TextBox.TextProperty, new Binding("FieldKey"));
+        // Excluding a row only disables editing. The typed key, type and required flag are kept.
+        fieldKey.Bind(InputElement.IsEnabledProperty, new Binding("Include"));
+        Grid.SetColumn(fieldKey, 4);
+        grid.Children.Add(fieldKey);
+
+        var fieldType = new ComboBox
+        {
+            HorizontalAlignment = HorizontalAlignment.Stretch,
+            Margin = new Thickness(0, 0, 8, 0),
+            ItemTemplate = new FuncDataTemplate<FieldTypeOption>((_, _) => CreateFieldTypeItem()),
+        };
+        // The options come from the row itself: a list found through the page would turn null
+        // while the page is detached, clearing every row's type on the way out.
+        fieldType.Bind(ItemsControl.ItemsSourceProperty, new Binding("Types"));
+        // Type holds one of the FieldTypes items, so the entry shows as selected.
+        fieldType.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("Type"));
+        fieldType.Bind(InputElement.IsEnabledProperty, new Binding("Include"));
+        Grid.SetColumn(fieldType, 5);
+        grid.Children.Add(fieldType);
+
+        var required = new CheckBox { MinWidth = 0 };
+        required.Bind(ToggleButton.IsCheckedProperty, new Binding("Required"));
+        required.Bind(InputElement.IsEnabledProperty, new Binding("Include"));
+        Grid.SetColumn(required, 6);
+        grid.Children.Add(required);
+
+        var row = new Border
+        {
+            Padding = new Thickness(16, 6, 16, 6),
+            Child = grid,
+        };
+        row.Classes.Add("row");
+        return row;
+    }
+
+    /// <summary>One problem row: an Error or Warning pill, the row, the column and the message.</summary>
+    private static Control CreateIssueItem()
+    {
+        var errorPill = new Border
+        {
+            Child = new TextBlock { Text = "Error" }
+        };
+        errorPill.Classes.Add("pill");
+        errorPill.Classes.Add("error");
+        errorPill.Bind(Visual.IsVisibleProperty, new Binding(nameof(IssueItem.IsError)));
+
+        var warningPill = new Border
+        {
+            Child = new TextBlock { Text = "Warning" }
+        };
+        warningPill.Classes.Add("pill");
+        // The "!" prefix negates IsError in the binding path, so exactly one of the two pills is
+        // visible for any row.
+        warningPill.Bind(Visual.IsVisibleProperty, new Binding("!" + nameof(IssueItem.IsError)));
+
+        // A Panel stacks both pills in the same cell; it relies on the opposite visibility
+        // bindings to show only one.
+        var pillPanel = new Panel { HorizontalAlignment = HorizontalAlignment.Left };
+        pillPanel.Children.Add(errorPill);
+        pillPanel.Children.Add(warningPill);
+
+        var rowText = new TextBlock
+        {
+            VerticalAlignment = VerticalAlignment.Center
+        };
+        Grid.SetColumn(rowText, 1);
+        rowText.Classes.Add("body");
+        rowText.Bind(TextBlock.TextProperty, new Binding(nameof(IssueItem.Row)));
+
+        var columnText = new TextBlock
+        {
+            VerticalAlignment = VerticalAlignment.Center,
+            TextTrimming = TextTrimming.CharacterEllipsis
+        };
+        Grid.SetColumn(columnText, 2);
+        columnText.Classes.Add("muted");
+        columnText.Bind(TextBlock.TextProperty, new Binding(nameof(IssueItem.Column)));
+
+        var messageText = new TextBlock
+        {
+            VerticalAlignment = VerticalAlignment.Center,
+            TextWrapping = TextWrapping.Wrap
+        };
+        Grid.SetColumn(messageText, 3);
+        messageText.Classes.Add("body");
+        messageText.Bind(TextBlock.TextProperty, new Binding(nameof(IssueItem.Message)));
+
+        // The fixed columns take 80 + 90 + 160 = 330 px, and the message column gets the rest and
+        // wraps.
+        var grid = new Grid
+        {
+            ColumnDefinitions = new ColumnDefinitions("80,90,160,*")
+        };
+        grid.Children.Add(pillPanel);
+        grid.Children.Add(rowText);
+        grid.Children.Add(columnText);
+        grid.Children.Add(messageText);
+
+        var row = new Border
+        {
+            Padding = new Thickness(16, 6, 16, 6),
+            Child = grid
+        };
+        row.Classes.Add("row");
+        return row;
     }
 }
