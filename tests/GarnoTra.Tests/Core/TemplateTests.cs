@@ -45,7 +45,7 @@ public class TemplateTests
         => Assert.Throws<TemplateFormatException>(() => TemplateSerializer.Deserialize(json));
 
     [Fact]
-    public void Placeholders_resolve_with_missing_values()
+    public void Placeholders_resolve_with_missing_values_and_empty_text()
     {
         var context = new PlaceholderContext(new Dictionary<string, string?> { ["dept"] = "HR", ["Title"] = "" }, "E1", "Ana");
         Assert.Equal(["ID", "Dept"], Placeholders.Keys("{{ID}} / {{Dept}}"));
@@ -54,6 +54,11 @@ public class TemplateTests
         Assert.False(Placeholders.Resolve("Fixed", context).AllEmpty);
         Assert.True(context.TryGet("NAME", out var name) && name == "Ana");
         Assert.False(PlaceholderContext.Empty.TryGet("ID", out _));
+
+        // The card shows EmptyText only when every field in the text is blank.
+        var render = new GarnoTra.Rendering.RenderContext { PixelsPerMm = 10, Record = context };
+        Assert.Equal("n/a", GarnoTra.Rendering.CardRenderer.ResolveText(new TextElement { Text = "{{Title}}", EmptyText = "n/a" }, render));
+        Assert.Equal("HR", GarnoTra.Rendering.CardRenderer.ResolveText(new TextElement { Text = "{{Dept}}{{Title}}", EmptyText = "n/a" }, render));
     }
 
     [Fact]
