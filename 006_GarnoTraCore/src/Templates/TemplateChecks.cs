@@ -8,12 +8,6 @@ public sealed record TemplateIssue(CardFace Face, string? ElementName, string Me
 /// <summary>Problems a template shows before any record is printed with it.</summary>
 public static class TemplateChecks
 {
-    /// <summary>QR codes smaller than this are hard to scan from a card.</summary>
-    private const double MinQrSideMm = 10;
-
-    /// <summary>Text below this size is hard to read on a printed card.</summary>
-    private const double MinReadablePt = 4;
-
     private const string Code39Chars = "0123456789ABCDEFGHIJKLMNOPQRSTUVWXYZ-. $/+%";
 
     /// <summary>Checks the front, and the back when the template has one.</summary>
@@ -72,8 +66,6 @@ public static class TemplateChecks
                     if (string.IsNullOrWhiteSpace(t.Text))
                         Add("Has no text.", CheckSeverity.Warning);
                     UnknownFields(t.Text, known, Add);
-                    if (t.FontSizePt < MinReadablePt)
-                        Add($"Text below {MinReadablePt:0} pt is hard to read on a printed card.", CheckSeverity.Warning);
                     break;
 
                 case CodeElement c:
@@ -85,8 +77,6 @@ public static class TemplateChecks
                     UnknownFields(c.Value, known, Add);
                     if (CodeValueProblem(c) is { } problem)
                         Add(problem, CheckSeverity.Error);
-                    if (c.Symbology == CodeSymbology.QrCode && Math.Min(c.Width, c.Height) < MinQrSideMm)
-                        Add($"A QR code smaller than {MinQrSideMm:0} mm may not scan.", CheckSeverity.Warning);
                     break;
 
                 case ImageElement i:
