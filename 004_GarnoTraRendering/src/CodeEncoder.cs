@@ -39,8 +39,8 @@ public static class CodeEncoder
     /// <summary>Longest value the linear writers accept.</summary>
     public const int MaxLinearLength = 80;
 
-    /// <summary>Bytes a version 40 QR code holds at level L in byte mode.</summary>
-    public const int MaxQrBytes = 2953;
+    /// <summary>Bytes a version 40 QR code holds at level H in byte mode, so every level can encode it.</summary>
+    public const int MaxQrBytes = 1273;
 
     /// <summary>The 43 characters of plain Code 39; '*' is its start and stop sign and cannot be encoded.</summary>
     private const string Code39Alphabet = "0123456789ABCDEFGHIJKLMNOPQRSTUVWXYZ-. $/+%";

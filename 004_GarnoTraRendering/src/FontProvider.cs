@@ -144,9 +144,11 @@ public sealed class FontProvider
         return _fallbacks.GetOrAdd((primary.FamilyName, style.Weight, (int)style.Slant, codePoint), key =>
         {
             var found = _manager.MatchCharacter(key.Item1, style, null, codePoint);
-            if (found is null || !found.ContainsGlyph(codePoint)) return null;
+            if (found is null || !found.ContainsGlyph(codePoint)) { found?.Dispose(); return null; }
             var fs = found.FontStyle;
-            return _fallbackFaces.GetOrAdd((found.FamilyName, fs.Weight, (int)fs.Slant), _ => found);
+            var kept = _fallbackFaces.GetOrAdd((found.FamilyName, fs.Weight, (int)fs.Slant), _ => found);
+            if (!ReferenceEquals(kept, found)) found.Dispose();
+            return kept;
         });
     }
 

@@ -3,9 +3,8 @@ using SkiaSharp;
 namespace GarnoTra.Rendering;
 
 /// <summary>
-/// Decoded images by file path, least recently used dropped first. Images are decoded upright
-/// (the camera's orientation tag is applied) and no larger than <c>maxSidePx</c> on their longer
-/// side. Safe to use from several threads.
+/// Decoded images by file path, least recently used dropped first. Images are decoded no larger
+/// than <c>maxSidePx</c> on their longer side. Safe to use from several threads.
 /// </summary>
 public sealed class ImageCache : IDisposable
 {
@@ -130,35 +129,10 @@ public sealed class ImageCache : IDisposable
                 bitmap = smaller;
             }
 
-            var upright = Orient(bitmap, codec.EncodedOrigin);
-            if (!ReferenceEquals(upright, bitmap)) { bitmap.Dispose(); bitmap = upright; }
             // FromBitmap copies a mutable bitmap's pixels, so the bitmap can go.
             return SKImage.FromBitmap(bitmap) ?? throw new InvalidDataException("the image could not be decoded");
         }
         finally { bitmap.Dispose(); }
-    }
-
-    /// <summary>Applies the EXIF orientation, so a portrait photo taken with a turned camera stands upright.</summary>
-    private static SKBitmap Orient(SKBitmap source, SKEncodedOrigin origin)
-    {
-        if (origin is SKEncodedOrigin.TopLeft or SKEncodedOrigin.Default) return source;
-        float w = source.Width, h = source.Height;
-        bool swap = origin is SKEncodedOrigin.LeftTop or SKEncodedOrigin.RightTop or SKEncodedOrigin.RightBottom or SKEncodedOrigin.LeftBottom;
-        var result = new SKBitmap(new SKImageInfo(swap ? source.Height : source.Width, swap ? source.Width : source.Height,
-            SKColorType.Rgba8888, SKAlphaType.Premul));
-        using var canvas = new SKCanvas(result);
-        switch (origin)
-        {
-            case SKEncodedOrigin.TopRight: canvas.Translate(w, 0); canvas.Scale(-1, 1); break;
-            case SKEncodedOrigin.BottomRight: canvas.Translate(w, h); canvas.RotateDegrees(180); break;
-            case SKEncodedOrigin.BottomLeft: canvas.Translate(0, h); canvas.Scale(1, -1); break;
-            case SKEncodedOrigin.LeftTop: canvas.RotateDegrees(90); canvas.Scale(1, -1); break;
-            case SKEncodedOrigin.RightTop: canvas.Translate(h, 0); canvas.RotateDegrees(90); break;
-            case SKEncodedOrigin.RightBottom: canvas.Translate(h, w); canvas.RotateDegrees(90); canvas.Scale(-1, 1); break;
-            case SKEncodedOrigin.LeftBottom: canvas.Translate(0, w); canvas.RotateDegrees(-90); break;
-        }
-        canvas.DrawBitmap(source, 0, 0);
-        return result;
     }
 
     private sealed record Entry(string Path, DateTime Stamp, SKImage Image);

@@ -38,8 +38,8 @@ public sealed class PrinterProfileService : IPrinterProfileService
     {
         await using var db = await _factory.CreateDbContextAsync(ct);
 
-        var profile = await db.PrinterProfiles.AsNoTracking().FirstOrDefaultAsync(x => x.Id == id, ct)
-                      ?? throw new NotFoundException("The printer no longer exists.");
+        var profile = await db.PrinterProfiles.AsNoTracking().FirstOrDefaultAsync(x => x.Id == id, ct);
+        if (profile is null) return null;
         var tests = await LastTestsAsync(db, ct);
         return ToDto(profile, tests);
     }

@@ -245,7 +245,7 @@ public sealed class ExportService(
     private RenderContext Context(Job job, RecordRow row, ImageCache images) => new()
     {
         Record = new PlaceholderContext(row.Fields, row.ExternalId, row.DisplayName),
-        PhotoPath = row.PhotoPath is null ? null : _photos.ResolvePath(job.Request.ProjectId, row.PhotoPath),
+        PhotoPath = _photos.ResolvePath(job.Request.ProjectId, row.PhotoPath),
         ResolveFile = ProjectFiles.Resolver(_templates, job.Request.ProjectId),
         PixelsPerMm = RenderContext.PixelsPerMmFromDpi(job.Request.Dpi),
         Images = images,

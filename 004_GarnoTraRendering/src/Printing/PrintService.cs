@@ -313,7 +313,7 @@ public sealed class PrintService(
                 var context = new RenderContext
                 {
                     Record      = new PlaceholderContext(row.Fields, row.ExternalId, row.DisplayName),
-                    PhotoPath   = row.PhotoPath is null ? null : photos.ResolvePath(projectId, row.PhotoPath),
+                    PhotoPath   = photos.ResolvePath(projectId, row.PhotoPath),
                     ResolveFile = ProjectFiles.Resolver(templates, projectId),
                     PixelsPerMm = RenderContext.PixelsPerMmFromDpi(dpi),
                     Images      = images,

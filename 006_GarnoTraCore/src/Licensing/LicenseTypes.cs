@@ -57,16 +57,10 @@ public sealed record ActivationDetails(string Name, string Email, string? Contac
         var email = (Email ?? "").Trim();
         if (name.Length == 0)
             return "Please enter the name the licence is registered to.";
-        if (name.Length > 100)
-            return "The name is too long (100 characters at most).";
-        var at = email.IndexOf('@');
-        if (at < 1 || email.LastIndexOf('.') < at + 2 || email.EndsWith('.') || email.Any(char.IsWhiteSpace))
+        if (email.IndexOf('@') < 1)
             return "Please enter a valid email address.";
-        var contact = (ContactNo ?? "").Trim();
-        if (contact.Length == 0)
+        if (string.IsNullOrWhiteSpace(ContactNo))
             return "Please enter a contact number.";
-        if (contact.Length > 40)
-            return "The contact number is too long (40 characters at most).";
         return null;
     }
 
