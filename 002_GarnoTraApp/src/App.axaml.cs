@@ -10,9 +10,6 @@ namespace GarnoTra.App;
 
 public partial class App : Application
 {
-    /// <summary>The container, once the start has succeeded.</summary>
-    public IServiceProvider? Services { get; private set; }
-
     public override void Initialize() => AvaloniaXamlLoader.Load(this);
 
     public override void OnFrameworkInitializationCompleted()
@@ -30,7 +27,6 @@ public partial class App : Application
         {
             try
             {
-                Services = outcome.Services;
                 var window = new MainWindow { DataContext = shell };
                 desktop.MainWindow = window;
                 desktop.Exit += (_, _) => outcome.Services?.Dispose();

@@ -28,15 +28,13 @@ public sealed class FilePickerService : IFilePickerService
 
     public async Task<string?> SaveFileAsync(string title, string suggestedName, string filterName, string extension)
     {
-        // Some callers pass the extension with its dot (".yidproj").
-        var ext = extension.TrimStart('.');
         var file = await OwnerWindow.Require().StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
         {
             Title = title,
             SuggestedFileName = suggestedName,
-            DefaultExtension = ext,
+            DefaultExtension = extension,
             ShowOverwritePrompt = true,
-            FileTypeChoices = [new FilePickerFileType(filterName) { Patterns = ["*." + ext] }],
+            FileTypeChoices = [new FilePickerFileType(filterName) { Patterns = ["*." + extension] }],
         });
         return file?.TryGetLocalPath();
     }

@@ -275,7 +275,7 @@ public sealed partial class ProjectsViewModel : PageViewModel
         // on 5 March 2025 becomes "Staff 2024-20250305.yidproj".
         var defaultName = $"{SafeFileName(row.Name)}-{_clock.UtcNow.ToLocalTime():yyyyMMdd}.yidproj";
         var path = await _files.SaveFileAsync("Save project backup", defaultName,
-            "GarnoTra project backup", ".yidproj");
+            "GarnoTra project backup", "yidproj");
         if (path is null) return;
 
         await RunAsync("Could not create the backup", async () =>

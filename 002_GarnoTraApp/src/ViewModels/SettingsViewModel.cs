@@ -188,7 +188,7 @@ public sealed partial class SettingsViewModel : PageViewModel
 
     public string KeyWatermark => OnlineActivation
         ? "Serial key from your invoice"
-        : "Serial key (XXXX-XXXX-XXXX-XXXX) or licence key (GTL1.…)";
+        : "Serial key (XXXX-XXXX-XXXX-XXXX) or licence key (YIDL1.…)";
     public string ActivateButtonText => IsActivating ? "Activating…" : "Activate";
     public bool HasLicenseError => !string.IsNullOrEmpty(LicenseError);
 

@@ -51,16 +51,6 @@ namespace GarnoTra.App.Views
                                 TextWrapping = TextWrapping.Wrap,
                             },
                         },
-                        new Border
-                        {
-                            Classes = { "banner", "error" },
-                            [!Visual.IsVisibleProperty] = new Binding("HasError"),
-                            Child = new TextBlock
-                            {
-                                [!TextBlock.TextProperty] = new Binding("ErrorMessage"),
-                                TextWrapping = TextWrapping.Wrap,
-                            },
-                        },
                         new Grid
                         {
                             ColumnDefinitions = new ColumnDefinitions("*,24,340"),
