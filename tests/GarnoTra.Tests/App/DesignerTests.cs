@@ -1,4 +1,3 @@
-using System.Collections.ObjectModel;
 using GarnoTra.App;
 using GarnoTra.App.Services;
 using GarnoTra.App.ViewModels.Designer;
@@ -155,14 +154,5 @@ public sealed class DesignerTests : IAsyncLifetime
 
         public Task<string?> PromptAsync(string title, string label, string initialValue = "", string okText = "OK") =>
             Task.FromResult<string?>(null);
-    }
-
-    private sealed class RecordedNotifications : INotificationService
-    {
-        public List<Notification> Shown { get; } = [];
-        public ReadOnlyObservableCollection<Notification> Items { get; } = new([]);
-        public void Show(string title, string? message = null, NotificationKind kind = NotificationKind.Info) =>
-            Shown.Add(new Notification(title, message, kind));
-        public void Dismiss(Notification notification) { }
     }
 }

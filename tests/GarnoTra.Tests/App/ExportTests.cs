@@ -51,7 +51,7 @@ public sealed class ExportTests
         page.IsPng = true;
         page.FileNamePattern = "{{ID}}_";
         page.InsertFieldCommand.Execute("Name");
-        w.Picker.Folder = w.Dir.File("chosen");
+        w.Picker.Path = w.Dir.File("chosen");
         await page.BrowseFolderCommand.ExecuteAsync(null);
 
         Assert.Null(page.PatternProblem);
@@ -112,7 +112,7 @@ internal sealed class ExportWorld : IAsyncDisposable
     public AppPaths Paths => _services.GetRequiredService<AppPaths>();
     public Guid SecondTemplateId { get; private set; }
     public List<Guid> RecordIds { get; } = [];
-    public FakePicker Picker { get; } = new();
+    public ScriptedFiles Picker { get; } = new();
     public FakeShell Shell { get; } = new();
 
     public static async Task<ExportWorld> CreateAsync(int records, bool printedFirst = false)
@@ -152,14 +152,6 @@ internal sealed class ExportWorld : IAsyncDisposable
         await _services.DisposeAsync();
         SqliteConnection.ClearAllPools();
         Dir.Dispose();
-    }
-
-    public sealed class FakePicker : IFilePickerService
-    {
-        public string? Folder { get; set; }
-        public Task<string?> PickFileAsync(string title, string filterName, IReadOnlyList<string> patterns) => Task.FromResult<string?>(null);
-        public Task<string?> PickFolderAsync(string title) => Task.FromResult(Folder);
-        public Task<string?> SaveFileAsync(string title, string suggestedName, string filterName, string extension) => Task.FromResult<string?>(null);
     }
 
     public sealed class FakeShell : ISystemShell

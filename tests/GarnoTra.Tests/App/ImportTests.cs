@@ -18,7 +18,7 @@ public sealed class ImportTests : IAsyncLifetime
         "E003,Cara Lim,not a date,e003.jpg\nE002,Ben again,1988-07-21,e002.jpg\nE004,Dan Wu,05/11/1979,e004.jpg\n";
 
     private readonly TempDir _dir = new();
-    private readonly Picker _files = new();
+    private readonly ScriptedFiles _files = new();
     private ServiceProvider _services = null!;
     private ImportViewModel _vm = null!;
     private ProjectSummary _staff = null!, _visitors = null!;
@@ -163,13 +163,5 @@ public sealed class ImportTests : IAsyncLifetime
         Assert.True(_vm.IsFileStep);
         Assert.Empty(_vm.Columns);
         Assert.Null(_vm.FilePath);
-    }
-
-    private sealed class Picker : IFilePickerService
-    {
-        public string? Path { get; set; }
-        public Task<string?> PickFileAsync(string title, string filterName, IReadOnlyList<string> patterns) => Task.FromResult(Path);
-        public Task<string?> PickFolderAsync(string title) => Task.FromResult(Path);
-        public Task<string?> SaveFileAsync(string title, string suggestedName, string filterName, string extension) => Task.FromResult<string?>(null);
     }
 }

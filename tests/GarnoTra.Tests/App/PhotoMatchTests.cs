@@ -17,7 +17,7 @@ public sealed class PhotoMatchTests : IAsyncLifetime
         "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8BQDwAEhQGAhKmMIQAAAABJRU5ErkJggg==");
 
     private readonly TempDir _dir = new();
-    private readonly Picker _files = new();
+    private readonly ScriptedFiles _files = new();
     private ServiceProvider _services = null!;
     private PhotoMatchViewModel _vm = null!;
     private ProjectSummary _staff = null!, _visitors = null!;
@@ -130,13 +130,5 @@ public sealed class PhotoMatchTests : IAsyncLifetime
         Assert.False(_vm.HasResult);
         Assert.False(_vm.CanApply);
         Assert.Empty(_vm.Matched);
-    }
-
-    private sealed class Picker : IFilePickerService
-    {
-        public string? Path { get; set; }
-        public Task<string?> PickFileAsync(string title, string filterName, IReadOnlyList<string> patterns) => Task.FromResult<string?>(null);
-        public Task<string?> PickFolderAsync(string title) => Task.FromResult(Path);
-        public Task<string?> SaveFileAsync(string title, string suggestedName, string filterName, string extension) => Task.FromResult<string?>(null);
     }
 }

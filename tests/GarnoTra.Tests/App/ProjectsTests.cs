@@ -1,4 +1,3 @@
-using System.Collections.ObjectModel;
 using GarnoTra.App;
 using GarnoTra.App.Services;
 using GarnoTra.App.ViewModels;
@@ -226,21 +225,5 @@ public sealed class ProjectsTests : IAsyncLifetime
             => Task.FromResult((int)Answers.Dequeue()!);
         public Task<string?> PromptAsync(string title, string label, string initialValue = "", string okText = "OK")
             => Task.FromResult(((string?)Answers.Dequeue())?.Trim());
-    }
-
-    private sealed class ScriptedFiles : IFilePickerService
-    {
-        public string? Path { get; set; }
-        public Task<string?> PickFileAsync(string title, string filterName, IReadOnlyList<string> patterns) => Task.FromResult(Path);
-        public Task<string?> PickFolderAsync(string title) => Task.FromResult(Path);
-        public Task<string?> SaveFileAsync(string title, string suggestedName, string filterName, string extension) => Task.FromResult(Path);
-    }
-
-    private sealed class RecordedNotifications : INotificationService
-    {
-        public List<Notification> Shown { get; } = new();
-        public ReadOnlyObservableCollection<Notification> Items { get; } = new(new ObservableCollection<Notification>());
-        public void Show(string title, string? message = null, NotificationKind kind = NotificationKind.Info) => Shown.Add(new Notification(title, message, kind));
-        public void Dismiss(Notification notification) { }
     }
 }

@@ -24,13 +24,6 @@ public sealed class RecordsTests
         public Task<string?> PromptAsync(string title, string label, string initialValue = "", string okText = "OK") => Task.FromResult<string?>(null);
     }
 
-    private sealed class Picker(string? file) : IFilePickerService
-    {
-        public Task<string?> PickFileAsync(string title, string filterName, IReadOnlyList<string> patterns) => Task.FromResult(file);
-        public Task<string?> PickFolderAsync(string title) => Task.FromResult<string?>(null);
-        public Task<string?> SaveFileAsync(string title, string suggestedName, string filterName, string extension) => Task.FromResult<string?>(null);
-    }
-
     /// <summary>The program's container on a temporary data folder, with one project of imported records.</summary>
     private sealed class Host : IAsyncDisposable
     {
@@ -65,7 +58,7 @@ public sealed class RecordsTests
         /// <summary>The page as the program builds it, with the dialog answers and the picked file scripted.</summary>
         public async Task<RecordsViewModel> OpenAsync(string? pickedFile = null)
         {
-            var page = ActivatorUtilities.CreateInstance<RecordsViewModel>(Services, Dialogs, new Picker(pickedFile));
+            var page = ActivatorUtilities.CreateInstance<RecordsViewModel>(Services, Dialogs, new ScriptedFiles { Path = pickedFile });
             await page.OnNavigatedToAsync(null);
             return page;
         }

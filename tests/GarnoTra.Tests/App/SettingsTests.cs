@@ -20,13 +20,6 @@ public sealed class SettingsTests
         public Task<string> GetTextAsync() => Task.FromResult(Text);
     }
 
-    private sealed class Picker(string? path) : IFilePickerService
-    {
-        public Task<string?> PickFileAsync(string title, string filterName, IReadOnlyList<string> patterns) => Task.FromResult(path);
-        public Task<string?> PickFolderAsync(string title) => Task.FromResult<string?>(null);
-        public Task<string?> SaveFileAsync(string title, string suggestedName, string filterName, string extension) => Task.FromResult<string?>(null);
-    }
-
     private sealed class Shell : ISystemShell
     {
         public readonly List<string> Opened = [];
@@ -38,7 +31,7 @@ public sealed class SettingsTests
         IFilePickerService? files = null, ISystemShell? shell = null)
     {
         var page = new SettingsViewModel(host.Paths, shell ?? new Shell(), new NotificationService(),
-            host.Get<ILicenseService>(), clipboard ?? new Clipboard(), files ?? new Picker(null), new DialogService(),
+            host.Get<ILicenseService>(), clipboard ?? new Clipboard(), files ?? new ScriptedFiles(), new DialogService(),
             NullLogger<SettingsViewModel>.Instance);
         await page.OnNavigatedToAsync(null);
         return page;
@@ -116,7 +109,7 @@ public sealed class SettingsTests
         using var host = await DataHost.StartAsync();
         var file = host.File("notes.txt");
         await File.WriteAllTextAsync(file, "Shopping list: milk, bread");
-        var page = await PageAsync(host, files: new Picker(file));
+        var page = await PageAsync(host, files: new ScriptedFiles { Path = file });
 
         await page.LoadLicenseFileCommand.ExecuteAsync(null);
 

@@ -1,4 +1,3 @@
-using System.Collections.ObjectModel;
 using GarnoTra.App;
 using GarnoTra.App.Services;
 using GarnoTra.App.ViewModels;
@@ -219,13 +218,5 @@ public sealed class TemplatesTests : IAsyncLifetime
 
         public Task<string?> PromptAsync(string title, string label, string initialValue = "", string okText = "OK") =>
             Task.FromResult<string?>(Answers.Dequeue() ?? initialValue);
-    }
-
-    private sealed class RecordedNotifications : INotificationService
-    {
-        public List<(string Title, string? Message, NotificationKind Kind)> Shown { get; } = [];
-        public ReadOnlyObservableCollection<Notification> Items { get; } = new([]);
-        public void Show(string title, string? message = null, NotificationKind kind = NotificationKind.Info) => Shown.Add((title, message, kind));
-        public void Dismiss(Notification notification) { }
     }
 }
