@@ -156,7 +156,14 @@ public sealed partial class ImportViewModel : ProjectScopedPage, IDisposable
 
     public override async Task OnNavigatedToAsync(object? parameter)
     {
+        // A project chosen on another page arrives here, not through OnSelectedProjectChanged.
+        var previous = SelectedProject?.Id;
         await LoadProjectsAsync();
+        if (SelectedProject?.Id != previous)
+        {
+            await OnProjectChangedAsync();
+        }
+
         if (Step == ImportStep.Done)
         {
             // Coming back to import again after finishing.
@@ -238,6 +245,17 @@ public sealed partial class ImportViewModel : ProjectScopedPage, IDisposable
                 column.Include = true;
                 column.Required = true;
             }
+        }
+    }
+
+    partial void OnPhotoColumnChanged(ColumnOption? value)
+    {
+        // Only a pick made on the mapping screen; the guess has already typed its column.
+        var column = Step == ImportStep.Mapping ? Columns.FirstOrDefault(c => c.Index == value?.Index) : null;
+        if (column is not null)
+        {
+            column.Include = true;
+            column.Type = FieldTypes.First(t => t.Value == CustomFieldType.Photo);
         }
     }
 

@@ -117,8 +117,13 @@ public sealed partial class PhotoMatchViewModel : ProjectScopedPage
 
     public override async Task OnNavigatedToAsync(object? parameter)
     {
+        // A project chosen on another page arrives here, not through OnSelectedProjectChanged.
+        var previous = SelectedProject?.Id;
         await LoadProjectsAsync();
-        await LoadFieldsAsync();
+        if (SelectedProject?.Id != previous)
+            await OnProjectChangedAsync();
+        else
+            await LoadFieldsAsync();
     }
 
     /// <summary>

@@ -164,4 +164,35 @@ public sealed class ImportTests : IAsyncLifetime
         Assert.Empty(_vm.Columns);
         Assert.Null(_vm.FilePath);
     }
+
+    [Fact]
+    public async Task AProjectChosenOnAnotherPageDropsTheFileInProgress()
+    {
+        await ChooseAsync("staff.csv", StaffCsv);
+        await _vm.ContinueToMappingCommand.ExecuteAsync(null);
+        await _vm.ValidateCommand.ExecuteAsync(null);
+
+        _services.GetRequiredService<ICurrentProject>().Set(_visitors.Id, _visitors.Name);
+        await _vm.OnNavigatedToAsync(null);
+
+        Assert.Equal(_visitors.Id, _vm.SelectedProject!.Id);
+        Assert.True(_vm.IsFileStep);
+        Assert.Equal(0, _vm.ToWriteCount);
+    }
+
+    [Fact]
+    public async Task AHandPickedPhotoColumnIsImportedAsThePhotoField()
+    {
+        await ChooseAsync("badges.csv", "Badge,Name,Pic File\nV1,Vera,v1.jpg\nV2,Will,v2.png\n");
+        await _vm.ContinueToMappingCommand.ExecuteAsync(null);
+        Assert.Equal(-1, _vm.PhotoColumn!.Index);
+
+        _vm.IdColumn = _vm.IdOptions[0];
+        _vm.PhotoColumn = _vm.OptionalOptions.Single(o => o.Index == 2);
+        await _vm.ValidateCommand.ExecuteAsync(null);
+        await _vm.ImportNowCommand.ExecuteAsync(null);
+
+        var candidates = await _services.GetRequiredService<IRecordService>().GetPhotoCandidatesAsync(_staff.Id, true);
+        Assert.Equal(["v1.jpg", "v2.png"], candidates.Select(c => c.PhotoColumnValue));
+    }
 }

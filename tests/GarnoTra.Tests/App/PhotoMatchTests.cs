@@ -131,4 +131,18 @@ public sealed class PhotoMatchTests : IAsyncLifetime
         Assert.False(_vm.CanApply);
         Assert.Empty(_vm.Matched);
     }
+
+    [Fact]
+    public async Task AProjectChosenOnAnotherPageDropsTheMatches()
+    {
+        await ChooseFolderAsync("E001.png");
+        await _vm.FindCommand.ExecuteAsync(null);
+
+        _services.GetRequiredService<ICurrentProject>().Set(_visitors.Id, _visitors.Name);
+        await _vm.OnNavigatedToAsync(null);
+
+        Assert.False(_vm.HasResult);
+        Assert.False(_vm.CanApply);
+        Assert.Empty(_vm.Matched);
+    }
 }

@@ -1,6 +1,10 @@
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.VisualTree;
 using GarnoTra.App;
 using GarnoTra.App.Services;
 using GarnoTra.App.ViewModels;
+using GarnoTra.App.Views;
 using GarnoTra.Core.Domain;
 using GarnoTra.Core.Import;
 using GarnoTra.Core.Services;
@@ -104,6 +108,28 @@ public sealed class ProjectsTests : IAsyncLifetime
 
         await _vm.ToggleArchiveCommand.ExecuteAsync(archived);
         Assert.False(_vm.Rows.Single(r => r.Name == "Visitors").IsArchived);
+    }
+
+    [Fact]
+    public async Task OpenRecordsIsShownOnActiveProjectsOnly()
+    {
+        await CreateAsync("Staff");
+        await _vm.ToggleArchiveCommand.ExecuteAsync(await CreateAsync("Visitors"));
+        _vm.ShowArchived = true;
+        await WaitUntil(() => _vm.Rows.Count == 2);
+
+        // The page's own view, laid out in a window on a headless platform.
+        using var session = HeadlessUnitTestSession.StartNew(typeof(GarnoTra.App.App));
+        var shown = await session.Dispatch(() =>
+        {
+            var window = new Window { Content = new ProjectsView { DataContext = _vm } };
+            window.Show();
+            return window.GetVisualDescendants().OfType<Button>()
+                .Where(b => b.Content as string == "Open records" && b.IsEffectivelyVisible)
+                .Select(b => ((ProjectRowViewModel)b.DataContext!).Name).ToList();
+        }, CancellationToken.None);
+
+        Assert.Equal(["Staff"], shown);
     }
 
     [Fact]
