@@ -34,10 +34,12 @@ public static class CardRenderer
         {
             if (!element.Visible || element.Opacity <= 0) continue;
             // A failure in one element is recorded as an issue and the other elements are still
-            // drawn.
+            // drawn, from the canvas state the failed element started with.
+            int depth = canvas.SaveCount;
             try { DrawElement(canvas, element, face, ctx); }
             catch (Exception ex)
             {
+                canvas.RestoreToCount(depth);
                 ctx.Issues.Add(new RenderIssue(RenderIssueKind.InvalidImage, face, element.Id, element.Name,
                     $"could not be drawn ({ex.GetType().Name}: {ex.Message})"));
             }

@@ -228,7 +228,7 @@ public sealed class PhotoService : IPhotoService
                 File.Delete(candidate);
             }
         }
-        catch (IOException ex)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             // Not fatal: an orphaned copy wastes a little space but loses nothing.
             _logger.LogWarning(ex, "Could not delete replaced photo");

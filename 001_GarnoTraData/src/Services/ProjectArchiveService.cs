@@ -128,9 +128,9 @@ public sealed class ProjectArchiveService(
             await JsonSerializer.SerializeAsync(es, manifest, Json, ct);
         }
 
-        // overwrite is false, so an existing backup at the destination makes the move throw and
-        // the temp file is left behind.
-        File.Move(temp, dest, overwrite: false);
+        // overwrite is true: an existing backup at the destination is replaced only now that the
+        // new one is complete.
+        File.Move(temp, dest, overwrite: true);
         logger.LogInformation("Exported project {ProjectId}: {Records} records, {Missing} missing photo file(s)",
             projectId, records.Count, missingPhotos);
         return dest;
@@ -272,19 +272,20 @@ public sealed class ProjectArchiveService(
         catch
         {
             // The folder is keyed by the new project id, so only files from this restore are
-            // removed; an IOException while deleting is logged, not thrown, so the original error
+            // removed; an IO or access error while deleting is logged, not thrown, so the original error
             // still surfaces.
             TryDeleteDirectory(paths.ProjectDir(project.Id));
             throw;
         }
 
-        logger.LogInformation("Restored project backup as {ProjectId} ({Count} records)", project.Id, manifest.Records.Count);
-        // Counts come from the manifest, so skipped duplicate or blank-id records are still
-        // counted here.
+        // Counts come from the records actually saved, so skipped duplicate or blank-id records
+        // are not counted.
+        var restored = db.Records.Local;
+        logger.LogInformation("Restored project backup as {ProjectId} ({Count} records)", project.Id, restored.Count);
         return new ProjectSummary(
             project.Id, project.Name, project.Type, project.Description,
-            manifest.Records.Count, manifest.Templates.Count,
-            manifest.Records.Count(r => r.PrintStatus is RecordPrintStatus.Pending or RecordPrintStatus.ReprintRequired),
+            restored.Count, manifest.Templates.Count,
+            restored.Count(r => r.PrintStatus is RecordPrintStatus.Pending or RecordPrintStatus.ReprintRequired),
             false, now);
     }
 
@@ -361,7 +362,10 @@ public sealed class ProjectArchiveService(
         foreach (var entry in zip.Entries.Where(e => e.FullName.StartsWith(AssetPrefix, StringComparison.Ordinal)))
         {
             var inner = entry.FullName[AssetPrefix.Length..];
-            if (inner.Length == 0 || inner.Contains('/') || inner.Contains('\\') || inner.Contains("..", StringComparison.Ordinal))
+            // A drive-qualified name such as "C:logo.png" counts as rooted on Windows, and
+            // Path.Combine would then drop the assets folder.
+            if (inner.Length == 0 || inner.Contains('/') || inner.Contains('\\') || inner.Contains("..", StringComparison.Ordinal)
+                || Path.IsPathRooted(inner))
             {
                 continue; // never trust a path taken from the archive
             }
@@ -432,7 +436,7 @@ public sealed class ProjectArchiveService(
                 Directory.Delete(dir, recursive: true);
             }
         }
-        catch (IOException ex)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             logger.LogWarning(ex, "Could not clean up {Dir}", dir);
         }

@@ -209,7 +209,7 @@ public sealed class ProjectService : IProjectService
                 // Cleanup errors are swallowed so the original exception is the one rethrown.
                 Directory.Delete(newDir, recursive: true);
             }
-            catch (IOException)
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
             }
             throw;
@@ -243,7 +243,7 @@ public sealed class ProjectService : IProjectService
             if (Directory.Exists(dir))
                 Directory.Delete(dir, recursive: true);
         }
-        catch (IOException ex)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             _logger.LogWarning(ex, "Project {ProjectId} deleted but its folder could not be removed", id);
         }

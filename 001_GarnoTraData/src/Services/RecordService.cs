@@ -173,16 +173,16 @@ public sealed class RecordService : IRecordService
         // ---- apply
         var newName = ValueParsers.CleanText(displayName);
         var newJson = RecordFields.Serialize(merged);
+        // The stored name is cut to 256 characters, and the cut name is what is compared.
+        var storedName = newName.Length > 0 ? newName[..Math.Min(newName.Length, 256)] : null;
         // dataChanged compares the parsed field maps and the cleaned name, not the JSON text, so
         // key order or formatting alone never counts as a change. An empty name compares as null,
         // matching how it is stored.
         var dataChanged = !RecordFields.ContentEquals(existing, merged)
-                          || (newName.Length > 0 ? newName : null) != rec.DisplayName;
+                          || storedName != rec.DisplayName;
 
         rec.FieldsJson = newJson;
-        // The stored name is cut to 256 characters, but dataChanged compares the uncut name. A
-        // name over 256 characters therefore counts as changed on every save.
-        rec.DisplayName = newName.Length > 0 ? newName[..Math.Min(newName.Length, 256)] : null;
+        rec.DisplayName = storedName;
         rec.UpdatedUtc = _clock.UtcNow;
         // Only Printed or Submitted cards move to ReprintRequired when their data changes. Pending
         // cards are still pending, and ReprintRequired ones are already flagged.

@@ -29,6 +29,7 @@ public sealed partial class ExportViewModel : ProjectScopedPage
     private IReadOnlyList<Guid>? _selectedIds;
     private CancellationTokenSource? _cts;
     private int _countVersion;
+    private string? _defaultFolder;
 
     public ExportViewModel(
         IProjectService projects,
@@ -303,6 +304,8 @@ public sealed partial class ExportViewModel : ProjectScopedPage
     {
         IsBusy = true;
         ErrorMessage = null;
+        // Read before the list is cleared, since clearing a bound list can reset the selection.
+        var previous = SelectedTemplate?.Id;
         try
         {
             Templates.Clear();
@@ -343,14 +346,16 @@ public sealed partial class ExportViewModel : ProjectScopedPage
                 // already chosen if it still exists, then the first template. The result is null
                 // when the project has none.
                 SelectedTemplate = Templates.FirstOrDefault(t => t.Id == _wantedTemplate)
-                                   ?? Templates.FirstOrDefault(t => t.Id == SelectedTemplate?.Id)
+                                   ?? Templates.FirstOrDefault(t => t.Id == previous)
                                    ?? Templates.FirstOrDefault();
 
-                // A blank or relative folder is replaced by a per-project default under the
-                // exports directory. A full path the user chose is kept across reloads.
-                if (string.IsNullOrWhiteSpace(OutputFolder) || !Path.IsPathFullyQualified(OutputFolder))
+                // A blank or relative folder, or the default of the project shown before, is
+                // replaced by a per-project default under the exports directory. A full path the
+                // user chose is kept across reloads.
+                if (string.IsNullOrWhiteSpace(OutputFolder) || !Path.IsPathFullyQualified(OutputFolder)
+                    || OutputFolder == _defaultFolder)
                 {
-                    OutputFolder = DefaultFolder(p.Name);
+                    OutputFolder = _defaultFolder = DefaultFolder(p.Name);
                 }
             }
             else
@@ -609,10 +614,10 @@ public sealed partial class ExportViewModel : ProjectScopedPage
         }
         catch (NotFoundException)
         {
-            ErrorMessage = "The template no longer exists.";
             // The template list is reloaded so that the deleted template disappears from the
-            // choices.
+            // choices. The message is set after it, since the reload clears ErrorMessage.
             await LoadAsync();
+            ErrorMessage = "The template no longer exists.";
         }
         catch (OperationCanceledException)
         {

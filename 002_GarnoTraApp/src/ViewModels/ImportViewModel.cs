@@ -222,7 +222,7 @@ public sealed partial class ImportViewModel : ProjectScopedPage, IDisposable
     {
         if (value is not null && Step == ImportStep.Sheet)
         {
-            _ = LoadPreviewAsync();
+            _ = LoadPreviewSafeAsync();
         }
     }
 
@@ -339,7 +339,14 @@ public sealed partial class ImportViewModel : ProjectScopedPage, IDisposable
 
         var sheet = SelectedSheet.Name;
         var src = _source;
-        _preview = await Task.Run(() => TabularSource.Preview(src, sheet, PreviewRowCount));
+        var preview = await Task.Run(() => TabularSource.Preview(src, sheet, PreviewRowCount));
+        // A sheet or file chosen while this one was read wins; its own preview follows.
+        if (src != _source || sheet != SelectedSheet?.Name)
+        {
+            return;
+        }
+
+        _preview = preview;
 
         PreviewRows.Clear();
         for (var i = 0; i < _preview.Count; i++)
@@ -349,6 +356,24 @@ public sealed partial class ImportViewModel : ProjectScopedPage, IDisposable
 
         var suggested = ColumnDetection.SuggestHeaderRow(_preview);
         HeaderRow = PreviewRows.Count > suggested ? PreviewRows[suggested] : PreviewRows.FirstOrDefault();
+    }
+
+    /// <summary>A preview started by picking another sheet; a failure is shown, not lost.</summary>
+    private async Task LoadPreviewSafeAsync()
+    {
+        try
+        {
+            await LoadPreviewAsync();
+        }
+        catch (ImportFileException ex)
+        {
+            FileError = ex.Message;
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Reading the sheet preview failed");
+            FileError = "The sheet could not be read. It may be damaged.";
+        }
     }
 
     /// <summary>Guesses what each column means and moves to the mapping screen.</summary>

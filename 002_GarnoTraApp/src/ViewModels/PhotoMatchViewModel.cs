@@ -29,6 +29,8 @@ public sealed partial class PhotoMatchViewModel : ProjectScopedPage
     private readonly ILogger<PhotoMatchViewModel> _logger;
 
     private PhotoMatchResult? _result;
+    // Raised by every ClearResult, so a scan that outlives a change of its inputs is dropped.
+    private int _scanVersion;
 
     public PhotoMatchViewModel(
         IProjectService projects, ICurrentProject current,
@@ -165,6 +167,7 @@ public sealed partial class PhotoMatchViewModel : ProjectScopedPage
         if (!CanFind || SelectedProject is null || Folder is null) return;
         Message = null;
         IsBusy = true;
+        var version = _scanVersion;
         try
         {
             var candidates = await _records.GetPhotoCandidatesAsync(SelectedProject.Id, OnlyWithoutPhoto);
@@ -177,6 +180,7 @@ public sealed partial class PhotoMatchViewModel : ProjectScopedPage
             var result = await Task.Run(() => PhotoMatcher.Match(
                 candidates, PhotoMatcher.ScanFolder(folder, recursive),
                 strategy, key));
+            if (version != _scanVersion) return;
             _result = result;
             Fill(Matched, result.Matches.Select(m => new MatchLine(m.ExternalId, Path.GetFileName(m.FilePath))));
             Fill(Missing, result.Missing.Select(m => m.ExternalId));
@@ -248,6 +252,7 @@ public sealed partial class PhotoMatchViewModel : ProjectScopedPage
 
     private void ClearResult()
     {
+        _scanVersion++;
         _result = null;
         HasResult = false;
         Matched.Clear();

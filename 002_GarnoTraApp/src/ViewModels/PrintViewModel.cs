@@ -414,6 +414,8 @@ public sealed partial class PrintViewModel : ProjectScopedPage
     {
         IsBusy = true;
         ErrorMessage = null;
+        // Read before the list is cleared, since clearing a bound list can reset the selection.
+        var previous = SelectedTemplate?.Id;
         try
         {
             Templates.Clear();
@@ -436,7 +438,7 @@ public sealed partial class PrintViewModel : ProjectScopedPage
                 // The template passed in with the navigation wins, then the one already selected
                 // before the reload, then the first in the list.
                 SelectedTemplate = Templates.FirstOrDefault(t => t.Id == _wantedTemplate)
-                                   ?? Templates.FirstOrDefault(t => t.Id == SelectedTemplate?.Id)
+                                   ?? Templates.FirstOrDefault(t => t.Id == previous)
                                    ?? Templates.FirstOrDefault();
             }
 

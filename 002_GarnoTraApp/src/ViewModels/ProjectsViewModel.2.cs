@@ -111,7 +111,10 @@ public sealed partial class ProjectsViewModel : PageViewModel
         try
         {
             var now = _clock.UtcNow;
-            var loaded = await _projects.ListAsync(ShowArchived);
+            var archived = ShowArchived;
+            var loaded = await _projects.ListAsync(archived);
+            // A load for a filter that has since been toggled again leaves the list to the newer one.
+            if (archived != ShowArchived) return;
             // All rows share one timestamp taken before the query, so relative ages are consistent
             // across the list; Parent lets each row call back into this view model.
             _all = loaded.Select(p => new ProjectRowViewModel(p, now) { Parent = this }).ToList();
@@ -280,9 +283,8 @@ public sealed partial class ProjectsViewModel : PageViewModel
 
         await RunAsync("Could not create the backup", async () =>
         {
-            // The export target is removed up front so a backup chosen over an existing file
-            // replaces it rather than mixing with or failing on the old one.
-            if (File.Exists(path)) File.Delete(path);
+            // A backup chosen over an existing file replaces it only once the new one is
+            // complete, so a failed export keeps the old backup.
             var written = await _archives.ExportAsync(row.Id, path);
             _notify.Show("Backup saved", written, NotificationKind.Success);
         }, reload: false);

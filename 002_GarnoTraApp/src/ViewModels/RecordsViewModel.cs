@@ -429,8 +429,16 @@ public sealed partial class RecordsViewModel : ProjectScopedPage
             return;
         }
 
-        await _photos.ClearAsync(row.Id);
-        await ReloadAsync();
+        try
+        {
+            await _photos.ClearAsync(row.Id);
+            await ReloadAsync();
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Removing photo failed");
+            _notify.Show("Photo could not be removed", "Check the log file for details.", NotificationKind.Error);
+        }
     }
 
     // ─── bulk actions ───────────────────────────────────────────────────────
@@ -500,9 +508,17 @@ public sealed partial class RecordsViewModel : ProjectScopedPage
             return;
         }
 
-        await _records.SetStatusAsync(ids.ToList(), status);
-        _notify.Show($"{ids.Count:N0} record(s) marked {RecordLabels.Status(status).ToLowerInvariant()}", null, NotificationKind.Success);
-        await ReloadAsync();
+        try
+        {
+            await _records.SetStatusAsync(ids.ToList(), status);
+            _notify.Show($"{ids.Count:N0} record(s) marked {RecordLabels.Status(status).ToLowerInvariant()}", null, NotificationKind.Success);
+            await ReloadAsync();
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Marking records failed");
+            _notify.Show("Records could not be marked", "Check the log file for details.", NotificationKind.Error);
+        }
     }
 
     /// <summary>

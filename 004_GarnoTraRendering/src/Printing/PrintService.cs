@@ -239,8 +239,6 @@ public sealed class PrintService(
 
         var profile = await GetProfileAsync(profileId, ct);
         int faces   = includeBack ? 2 : 1;
-        // A test page has no template, and its card count is the number of faces.
-        var jobId   = await jobs.StartAsync(projectId, null, profile.SystemPrinterName, faces, isTestPrint: true, ct);
 
         var pages = await Task.Run(() =>
         {
@@ -261,6 +259,10 @@ public sealed class PrintService(
             }
             return list;
         }, CancellationToken.None);
+
+        // A test page has no template, and its card count is the number of faces. The job starts
+        // once the pages are rendered, so a render failure leaves no job open.
+        var jobId   = await jobs.StartAsync(projectId, null, profile.SystemPrinterName, faces, isTestPrint: true, ct);
 
         PrintSubmitResult result;
         try

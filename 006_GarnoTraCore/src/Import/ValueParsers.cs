@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Text;
+using System.Text.RegularExpressions;
 
 namespace GarnoTra.Core.Import;
 
@@ -62,10 +63,13 @@ public static class ValueParsers
         var value = input?.Trim();
         if (string.IsNullOrEmpty(value)) return false;
 
+        // A comma only groups thousands, so a comma decimal such as "1,5" or "2,50" fails
+        // instead of parsing as 15 or 250.
+        if (value.Contains(',') && !Regex.IsMatch(value, @"^[+-]?\d{1,3}(,\d{3})+(\.\d*)?$")) return false;
+
         if (decimal.TryParse(value, NumberStyles.Number, CultureInfo.InvariantCulture, out var number))
         {
-            // Invariant culture only: "1,234.50" gives "1234.50", and a comma decimal such as
-            // "1,5" parses as 15.
+            // Invariant culture only: "1,234.50" gives "1234.50".
             normalized = number.ToString(CultureInfo.InvariantCulture);
             return true;
         }

@@ -63,6 +63,21 @@ public sealed class ExportTests
     }
 
     [Fact]
+    public async Task AnotherProjectExportsIntoItsOwnDefaultFolder()
+    {
+        await using var w = await ExportWorld.CreateAsync(1);
+        var page = w.Page();
+        await page.OnNavigatedToAsync(null);
+        Assert.Equal(Path.Combine(w.Paths.ExportsDir, "Staff"), page.OutputFolder);
+
+        var guests = await w.Get<IProjectService>().CreateAsync(new CreateProjectRequest("Guests", ProjectType.VisitorPass, null));
+        w.Get<ICurrentProject>().Set(guests.Id, guests.Name);
+        await page.OnNavigatedToAsync(null);
+
+        Assert.Equal(Path.Combine(w.Paths.ExportsDir, "Guests"), page.OutputFolder);
+    }
+
+    [Fact]
     public async Task AnUnknownFieldInThePatternIsNamed()
     {
         await using var w = await ExportWorld.CreateAsync(1);
@@ -146,6 +161,8 @@ internal sealed class ExportWorld : IAsyncDisposable
 
     /// <summary>The page with the real services; only the folder picker and the file manager are stand-ins.</summary>
     public ExportViewModel Page() => ActivatorUtilities.CreateInstance<ExportViewModel>(_services, Picker, Shell);
+
+    public T Get<T>() where T : notnull => _services.GetRequiredService<T>();
 
     public async ValueTask DisposeAsync()
     {

@@ -133,6 +133,19 @@ public sealed class PhotoMatchTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task AProjectChosenWhileTheFolderIsScannedGetsNoMatches()
+    {
+        await ChooseFolderAsync("E001.png");
+        var find = _vm.FindCommand.ExecuteAsync(null);
+
+        _vm.SelectedProject = _vm.Projects.Single(p => p.Id == _visitors.Id);
+        await find;
+
+        Assert.False(_vm.HasResult);
+        Assert.False(_vm.CanApply);
+    }
+
+    [Fact]
     public async Task AProjectChosenOnAnotherPageDropsTheMatches()
     {
         await ChooseFolderAsync("E001.png");

@@ -178,6 +178,12 @@ public sealed class RecordsTests
         Assert.True(page.Rows[0].MissingPhoto);
         Assert.False(page.HasEditPhoto);
         Assert.Null((await host.StoredAsync(page.Rows[0])).PhotoPath);
+
+        // A record deleted meanwhile makes the removal fail; the page reports it instead of throwing.
+        await page.ChoosePhotoCommand.ExecuteAsync(null);
+        await host.Get<IRecordService>().DeleteAsync([page.Rows[0].Id]);
+        await page.RemovePhotoCommand.ExecuteAsync(null);
+        Assert.Equal(2, host.Dialogs.Asked);
     }
 
     [Fact]

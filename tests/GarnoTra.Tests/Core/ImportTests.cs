@@ -137,6 +137,7 @@ public class ImportTests
     {
         Assert.False(ValueParsers.TryParseDate("12/25/2020", DateOrder.DayFirst, out _));
         Assert.False(ValueParsers.TryParseNumber("12abc", out _));
+        Assert.False(ValueParsers.TryParseNumber("1,5", out _));
         Assert.True(ValueParsers.TryParseNumber(" 1,200.50 ", out var n));
         Assert.Equal("1200.50", n);
         Assert.Equal("a b", ValueParsers.CleanText("  a \u00A0b\t"));

@@ -115,6 +115,22 @@ public class ProjectDataTests
         await photos.ClearAsync(rows[0].Id);
         Assert.Null((await records.GetAsync(rows[0].Id))!.PhotoPath);
         Assert.False(File.Exists(file));
+
+        // A copy the system refuses to delete (an immutable file) stays behind; the clear still
+        // succeeds.
+        await photos.AssignAsync(rows[1].Id, host.Png("E2.png"), copyIntoProject: true);
+        var locked = photos.ResolvePath(id, (await records.GetAsync(rows[1].Id))!.PhotoPath!)!;
+        Chattr("+i", locked);
+        try { await photos.ClearAsync(rows[1].Id); }
+        finally { Chattr("-i", locked); }
+        Assert.Null((await records.GetAsync(rows[1].Id))!.PhotoPath);
+    }
+
+    private static void Chattr(string flag, string path)
+    {
+        using var process = System.Diagnostics.Process.Start("chattr", [flag, path]);
+        process.WaitForExit();
+        Assert.Equal(0, process.ExitCode);
     }
 
     [Fact]

@@ -60,6 +60,20 @@ public class CardRenderingTests
     }
 
     [Fact]
+    public void An_element_that_fails_to_draw_leaves_the_next_one_unturned_and_opaque()
+    {
+        var doc = TemplateDocument.Create("Broken logo", CardSize.Cr80);
+        doc.Front.Elements.Add(new ImageElement { Name = "Logo", Source = ImageSource.Static, ImagePath = "logo.png", Rotation = 90, Opacity = 0.5, X = 2, Y = 2, Width = 10, Height = 10 });
+        doc.Front.Elements.Add(new ShapeElement { Name = "Bar", X = 40, Y = 20, Width = 30, Height = 6, Fill = "#FF0000" });
+        var ctx = new RenderContext { PixelsPerMm = RenderContext.PixelsPerMmFromDpi(Dpi), ResolveFile = _ => throw new IOException("the share is offline") };
+
+        using var bitmap = CardImageExporter.RenderBitmap(doc, CardFace.Front, Dpi, ctx);
+
+        Assert.Equal("Logo", Assert.Single(ctx.Issues).ElementName);
+        Assert.Equal(SKColors.Red, Pixels.At(bitmap, 65, 23));
+    }
+
+    [Fact]
     public void The_evaluation_watermark_is_drawn_over_the_card()
     {
         var doc = TemplateDocument.Create("Plain", CardSize.Cr80);

@@ -916,7 +916,10 @@ public sealed partial class DesignerViewModel : PageViewModel, IDesignSurfaceHos
     private async Task LoadPreviewRecordAsync(PreviewOption? option)
     {
         // The design view option has no record id, so choosing it clears the preview record.
-        _previewRecord = option?.RecordId is null ? null : await _records.GetAsync(option.RecordId.Value);
+        var record = option?.RecordId is null ? null : await _records.GetAsync(option.RecordId.Value);
+        // A later choice made while this record was read wins.
+        if (!ReferenceEquals(option, SelectedPreview)) return;
+        _previewRecord = record;
         Invalidate();
     }
 
