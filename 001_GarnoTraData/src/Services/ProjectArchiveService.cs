@@ -272,8 +272,8 @@ public sealed class ProjectArchiveService(
         catch
         {
             // The folder is keyed by the new project id, so only files from this restore are
-            // removed; an IO or access error while deleting is logged, not thrown, so the original error
-            // still surfaces.
+            // removed; an IO or access error while deleting is logged, not thrown, so the original
+            // error still surfaces.
             TryDeleteDirectory(paths.ProjectDir(project.Id));
             throw;
         }
