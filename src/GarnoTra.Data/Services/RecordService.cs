@@ -151,8 +151,8 @@ public sealed class RecordService : IRecordService
                 merged[d.Key] = null;
                 continue;
             }
-            // Cleaned values over 1000 characters (MaxPageSize) are rejected before type parsing.
-            if (value.Length > MaxPageSize) throw new ValidationException($"{d.DisplayName} is too long.");
+            // Cleaned values over 1000 characters (MaxValueLength) are rejected before type parsing.
+            if (value.Length > ImportValidator.MaxValueLength) throw new ValidationException($"{d.DisplayName} is too long.");
             if (d.DataType == CustomFieldType.Date)
             {
                 if (!ValueParsers.TryParseDate(value, DateOrder.Unknown, out var dt))
@@ -174,7 +174,7 @@ public sealed class RecordService : IRecordService
         var newName = ValueParsers.CleanText(displayName);
         var newJson = RecordFields.Serialize(merged);
         // The stored name is cut to 256 characters, and the cut name is what is compared.
-        var storedName = newName.Length > 0 ? newName[..Math.Min(newName.Length, 256)] : null;
+        var storedName = newName.Length > 0 ? newName[..Math.Min(newName.Length, ImportValidator.MaxNameLength)] : null;
         // dataChanged compares the parsed field maps and the cleaned name, not the JSON text, so
         // key order or formatting alone never counts as a change. An empty name compares as null,
         // matching how it is stored.
