@@ -418,7 +418,7 @@ public sealed class ProjectArchiveService(
             // The base is trimmed so name plus suffix stays at 120 characters. Example: a
             // 120-character base with " (2)" becomes its first 116 characters + " (2)".
             var suffix = $" ({i})";
-            var prefixLimit = 120 - suffix.Length;
+            var prefixLimit = ProjectRules.MaxNameLength - suffix.Length;
             var candidate = (baseName.Length > prefixLimit ? baseName[..prefixLimit] : baseName) + suffix;
             if (!taken.Contains(candidate))
             {
