@@ -34,7 +34,7 @@ public sealed class ImportService : IImportService
         var now = _clock.UtcNow;
         await using var tx = await db.Database.BeginTransactionAsync(ct);
 
-        // 1) Register mapped columns as field definitions (create new; update existing type/required state).
+        // Register mapped columns as field definitions (create new; update existing type/required state).
         var existingFields = await db.CustomFields.Where(f => f.ProjectId == projectId).ToListAsync(ct);
         // New fields sort after the current highest order; with existing orders 0, 3 and 4 the
         // first new column gets 5.
@@ -63,7 +63,7 @@ public sealed class ImportService : IImportService
             }
         }
 
-        // 2) The batch manifest row.
+        // The batch manifest row.
         var batch = new ImportBatch
         {
             ProjectId = projectId,
@@ -81,7 +81,7 @@ public sealed class ImportService : IImportService
         // and the save assigned its key.
         db.ChangeTracker.Clear();
 
-        // 3) Existing record external IDs -> ids, for update-matching.
+        // Existing record external IDs -> ids, for update-matching.
         var idMap = (await db.Records.Where(r => r.ProjectId == projectId)
                 .Select(r => new { r.Id, r.ExternalId })
                 .ToListAsync(ct))
@@ -155,7 +155,7 @@ public sealed class ImportService : IImportService
             db.ChangeTracker.Clear();
         }
 
-        // 4) Touch the project.
+        // Touch the project.
         await db.Projects.Where(p => p.Id == projectId)
             .ExecuteUpdateAsync(s => s.SetProperty(p => p.UpdatedUtc, now), ct);
 
