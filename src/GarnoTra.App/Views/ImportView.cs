@@ -841,7 +841,7 @@ public partial class ImportView : UserControl
         var fieldKey = new TextBox
         {
             Margin = new Thickness(0, 0, 8, 0),
-            MaxLength = 64,
+            MaxLength = FieldKey.MaxLength,
         };
         fieldKey.Bind(TextBox.TextProperty, new Binding("FieldKey"));
         // Excluding a row only disables editing. The typed key, type and required flag are kept.

@@ -8,6 +8,7 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using GarnoTra.App.ViewModels;
+using GarnoTra.Core.Import;
 
 namespace GarnoTra.App.Views;
 
@@ -154,7 +155,7 @@ public partial class RecordsView : UserControl
         // to type.
         valueBox.Bind(TextBox.WatermarkProperty, new Binding("Hint"));
         // Caps what the user can type at 1000 characters.
-        valueBox.MaxLength = 1000;
+        valueBox.MaxLength = ImportValidator.MaxValueLength;
 
         return panel;
     }
