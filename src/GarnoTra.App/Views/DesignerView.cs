@@ -187,7 +187,7 @@ public partial class DesignerView : UserControl
             return; // still a click
         }
 
-        // Clear the press before starting the drag. That way the release ending the drag gen never
+        // Clear the press before starting the drag. That way the release ending the drag never
         // adds the field a second time as a click.
         _fieldPress = null;
         _fieldPressed = null;
