@@ -87,8 +87,8 @@ public static class TextLayout
         foreach (var paragraph in text.Replace("\r\n", "\n").Split('\n'))
         {
             // Called only for its missing-glyph flag; the runs themselves are discarded here.
-            fonts.Runs(paragraph, face, out var gap);
-            missing |= gap;
+            fonts.Runs(paragraph, face, out var missingGlyphs);
+            missing |= missingGlyphs;
 
             if (!wrap)
             {
@@ -145,10 +145,10 @@ public static class TextLayout
         var current = new StringBuilder();
         // Text elements, not indices: a surrogate pair or e with combining accent measures as
         // one glyph and must never be split across the line.
-        var until = StringInfo.GetTextElementEnumerator(word);
-        while (until.MoveNext())
+        var elements = StringInfo.GetTextElementEnumerator(word);
+        while (elements.MoveNext())
         {
-            var part = (string)until.Current;
+            var part = (string)elements.Current;
             // A line never starts empty, so a single text element wider than the box still gets
             // its own line instead of looping.
             if (current.Length > 0 &&
@@ -192,8 +192,8 @@ public static class TextLayout
     {
         // Text elements, so a combining accent is never left dangling when a line is cut.
         var chars = new List<string>();
-        var until = StringInfo.GetTextElementEnumerator(line);
-        while (until.MoveNext()) chars.Add((string)until.Current);
+        var elements = StringInfo.GetTextElementEnumerator(line);
+        while (elements.MoveNext()) chars.Add((string)elements.Current);
         for (var n = chars.Count; n >= 0; n--)
         {
             // Trailing spaces are removed before the suffix; at n of zero the bare suffix is
