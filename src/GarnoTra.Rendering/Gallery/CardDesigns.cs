@@ -125,12 +125,11 @@ public static class CardDesigns
                 // ordinary files through this resolver.
                 if (!path.StartsWith("design-art:", StringComparison.Ordinal))
                     return null;
-                var f = face;
-                string file = Path.Combine(cache, design.Id + "-" + (f == CardFace.Front ? "front" : "back") + ".png");
+                string file = Path.Combine(cache, design.Id + "-" + (face == CardFace.Front ? "front" : "back") + ".png");
                 // The cache key is only the design id and the face, not the preview dpi. Art is
                 // always cached at 150 dpi, whatever dpi the preview asks for, and a cached file
                 // is never refreshed until the versioned folder name changes.
-                if (!File.Exists(file) && design.RenderArt(f, 150) is { } png)
+                if (!File.Exists(file) && design.RenderArt(face, 150) is { } png)
                     WriteAtomic(file, png);
                 // This returns null when RenderArt gave no bytes and no earlier file exists, so a
                 // side without art renders with no background image.
