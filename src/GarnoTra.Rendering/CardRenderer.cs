@@ -179,7 +179,7 @@ public static class CardRenderer
         float sizeMm = (float)TextLayout.PtToMm(layout.FontSizePt);
         float lineMm = (float)layout.LineHeightMm;
         var metrics = FontProvider.Metrics(typeface, sizeMm);
-        float ascentDown = metrics.Descent - metrics.Ascent;
+        float glyphHeight = metrics.Descent - metrics.Ascent;
 
         float blockH = layout.Lines.Count * lineMm;
         float top = t.VerticalAlign switch { VerticalAlign.Middle => rect.Top + (rect.Height - blockH) / 2, VerticalAlign.Bottom => rect.Bottom - blockH, _ => rect.Top };
@@ -194,7 +194,7 @@ public static class CardRenderer
             float x = t.Align switch { TextAlign.Center => rect.MidX - measured / 2, TextAlign.Right => rect.Right - measured, _ => rect.Left };
             // Each glyph box is centred vertically in its line slot, and the baseline sits below
             // the top of that box by the ascent.
-            float baseline = top + i * lineMm + (lineMm - ascentDown) / 2 - metrics.Ascent;
+            float baseline = top + i * lineMm + (lineMm - glyphHeight) / 2 - metrics.Ascent;
             ctx.Fonts.Draw(canvas, runs, x, baseline, sizeMm, ink);
         }
         canvas.Restore();

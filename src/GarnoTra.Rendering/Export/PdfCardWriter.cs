@@ -131,12 +131,12 @@ public sealed class PdfCardWriter : IDisposable
         if (_closed) throw new InvalidOperationException("The PDF has already been closed.");
         var canvas = _document.BeginPage(
             (float)UnitConverter.MmToPoints(widthMm), (float)UnitConverter.MmToPoints(heightMm));
-        // Draw in evidence pixels, then scale the page down to points so the geometry
+        // Draw in pixels, then scale the page down to points so the geometry
         // lands at print size with pixel features exact at the alignment DPI.
-        float pointsPerEvidencePixel = (float)(72.0 / _alignDpi);
+        float pointsPerPixel = (float)(72.0 / _alignDpi);
         // Points per pixel is 72 / DPI; at 300 DPI one pixel maps to 0.24 pt, so content drawn in
         // pixels lands at its millimetre size on the point-sized page.
-        canvas.Scale(pointsPerEvidencePixel);
+        canvas.Scale(pointsPerPixel);
         return canvas;
     }
 
