@@ -121,9 +121,9 @@ public static class GdiCardPrinter
 
         if (request.SelectCardPaper)
         {
-            var drivers = doc.PrinterSettings.PaperSizes.Cast<PaperSize>().ToList();
+            var driverPapers = doc.PrinterSettings.PaperSizes.Cast<PaperSize>().ToList();
             var match = PrintPlacement.FindCardPaper(
-                drivers.Select(ToPaper), first.WidthMm, first.HeightMm, 1.5);
+                driverPapers.Select(ToPaper), first.WidthMm, first.HeightMm, 1.5);
 
             if (match is not null)
             {
@@ -131,7 +131,7 @@ public static class GdiCardPrinter
                 // name together, because several driver papers can share one RawKind; First throws
                 // if the pair is not found, which FindCardPaper's result from the same list should
                 // rule out.
-                var chosen = drivers.First(s => s.RawKind == match.RawKind && s.PaperName == match.Name);
+                var chosen = driverPapers.First(s => s.RawKind == match.RawKind && s.PaperName == match.Name);
                 page.PaperSize = chosen;
                 log.Add($"Paper: selected driver paper {match}.");
             }
@@ -146,11 +146,11 @@ public static class GdiCardPrinter
         // driver's default, so the orientation test below works whether or not a card size was
         // found.
         var chosenPaper = ToPaper(page.PaperSize);
-        var cardRequiredLandscape = chosenPaper.WidthMm > chosenPaper.HeightMm;
+        var paperLandscape = chosenPaper.WidthMm > chosenPaper.HeightMm;
         // Landscape is set only when card and paper disagree in shape: a portrait card on
         // landscape-shaped paper, or a landscape card on portrait-shaped paper, turns the sheet so
         // the card fits.
-        page.Landscape = cardLandscape != cardRequiredLandscape;
+        page.Landscape = cardLandscape != paperLandscape;
 
         log.Add($"Orientation: card is {(cardLandscape ? "landscape" : "portrait")}, "
             + $"driver Landscape = {page.Landscape}.");
