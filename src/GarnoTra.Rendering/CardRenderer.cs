@@ -417,7 +417,7 @@ public static class CardRenderer
 
     private static float Snap(float mm, float ppm) => (float)Math.Round(mm * ppm) / ppm;
 
-    // ---- emulation aids ------------------------------------------------------------------------
+    // ---- overlays ------------------------------------------------------------------------------
 
     private static void DrawWatermark(SKCanvas canvas, string text, float w, float h, RenderContext ctx)
     {

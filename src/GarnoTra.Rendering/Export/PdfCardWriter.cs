@@ -8,7 +8,7 @@ namespace GarnoTra.Rendering.Export;
 /// <summary>
 /// Renders card pages into a PDF. Pages are sized in points (72/inch) so the card prints
 /// at its physical millimetre size in any viewer; content is drawn at the scale of the
-/// PDF's alignment DPI, so the pixel evidence for card pages matches the PNG export at
+/// PDF's alignment DPI, so the pixels of card pages match the PNG export at
 /// that DPI. The writer borrows <paramref name="output"/>; dispose the writer (or call
 /// <see cref="Close"/>) and keep the stream open until the bytes are needed.
 /// </summary>

@@ -11,10 +11,10 @@ namespace GarnoTra.Rendering.Gallery;
 /// </summary>
 public sealed class CardDesign
 {
+    private readonly Action<TemplateDocument> _build;
     /// <summary>
     /// Delegates take the canvas followed by two floats.
     /// </summary>
-    private readonly Action<TemplateDocument> _build;
     private readonly Action<SKCanvas, float, float>? _frontArt;
     private readonly Action<SKCanvas, float, float>? _backArt;
 
