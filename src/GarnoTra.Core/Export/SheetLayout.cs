@@ -41,7 +41,7 @@ public static class SheetLayout
         var portrait = Fit(paperW, paperH);
         var landscape = Fit(paperH, paperW);
         // Strictly greater, so a tie stays in portrait.
-        var inLandscape = landscape.Item1 * landscape.Item2 > portrait.Item1 * portrait.Item2;
+        var inLandscape = landscape.Columns * landscape.Rows > portrait.Columns * portrait.Rows;
         var (orientedW, orientedH) = inLandscape ? (paperH, paperW) : (paperW, paperH);
         var (cols, rows) = inLandscape ? landscape : portrait;
         // Both orientations can come out zero; the message names the margins because they are what
