@@ -11,7 +11,7 @@ using GarnoTra.Core.Templates;
 
 namespace GarnoTra.App.ViewModels;
 
-/// <summary>Page four: turn the saved records into shareable files.</summary>
+/// <summary>Turns the saved records into shareable files.</summary>
 public sealed partial class ExportViewModel : ProjectScopedPage
 {
     private readonly ITemplateService _templates;

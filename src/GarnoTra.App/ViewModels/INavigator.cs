@@ -1,7 +1,7 @@
 namespace GarnoTra.App.ViewModels;
 
 /// <summary>Drives page navigation from anywhere (a view-model or the shell). Children talk to this
-/// rather than holding a reference to the concrete <see cref="ShellViewModel"/>.</summary>
+/// rather than holding a reference to the concrete <see cref="MainWindowViewModel"/>.</summary>
 public interface INavigator
 {
     /// <summary>
