@@ -129,7 +129,7 @@ public sealed partial class DashboardViewModel : PageViewModel
     }
 
     [RelayCommand]
-    private Task NewProject() => _navigator.NavigateToAsync(PageKey.Projects, "create");
+    private Task NewProject() => _navigator.NavigateToAsync(PageKey.Projects, ProjectsViewModel.OpenCreateForm);
 
     [RelayCommand]
     private Task ViewAllProjects() => _navigator.NavigateToAsync(PageKey.Projects);

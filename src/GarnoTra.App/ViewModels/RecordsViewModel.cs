@@ -302,7 +302,7 @@ public sealed partial class RecordsViewModel : ProjectScopedPage
     private Task MatchPhotos() => _navigator.NavigateToAsync(PageKey.Photos);
 
     [RelayCommand]
-    private Task OpenProjects() => _navigator.NavigateToAsync(PageKey.Projects, "create");
+    private Task OpenProjects() => _navigator.NavigateToAsync(PageKey.Projects, ProjectsViewModel.OpenCreateForm);
 
     // ─── editor ─────────────────────────────────────────────────────────────
 
