@@ -22,7 +22,7 @@ public sealed partial class TemplatesViewModel : ProjectScopedPage
 
     public IReadOnlyList<SizePreset> SizePresets { get; } =
     [
-        new("CR80 — standard ID card (85.60 × 53.98 mm)", 85.60, 53.98),
+        new("CR80 — standard ID card (85.60 × 53.98 mm)", CardSize.Cr80.WidthMm, CardSize.Cr80.HeightMm),
         new("CR79 — adhesive-back (83.90 × 52.10 mm)", 83.90, 52.10),
         new("Custom size", 0, 0),
     ];
