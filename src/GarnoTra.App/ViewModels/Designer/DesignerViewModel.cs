@@ -302,8 +302,7 @@ public sealed partial class DesignerViewModel : PageViewModel, IDesignSurfaceHos
             // The version read at load or at the last save is sent along so the service can detect
             // a conflicting save. On any failure, Version, the saved snapshot and IsDirty stay
             // unchanged.
-            var newVersion = await _templates.SaveAsync(TemplateId, Document, Version);
-            Version = newVersion;
+            Version = await _templates.SaveAsync(TemplateId, Document, Version);
             _savedJson = TemplateSerializer.Serialize(Document);
             IsDirty = false;
             // Sealing keeps the next edit from merging into a step that was made before the save.
