@@ -19,6 +19,6 @@ public enum PageKey
     /// appearance on the right, card dimensions + printer on the bottom. Its dock parent is Designer.</summary>
     DesignerEdit,
 
-    /// <summary>Export data to CSV and print the gallery — a dashboard quick-action destination.</summary>
+    /// <summary>Export cards to PNG or PDF files.</summary>
     Export,
 }
